@@ -269,9 +269,24 @@ public sealed class PrintingTests : Lab
             Assert.Equal(1, (int)Field(form, "_pageCount")!);
         }
 
+        // The CUPS PDF queue writes to ~/PDF of the user's own home, not the tests' HOME.
+        var home = File.ReadAllLines("/etc/passwd").Select(l => l.Split(':')).First(f => f[0] == Environment.UserName)[5];
+        var outbox = Directory.CreateDirectory(Path.Combine(home, "PDF"));
+        var before = outbox.GetFiles("*.pdf").Select(f => f.Name).ToHashSet();
         using var document = Make();
         Assert.Equal("PDF", document.PrinterSettings.PrinterName);
         document.PrintController = new StandardPrintController();
         document.Print();
+
+        FileInfo? printed = null;
+        for (var until = DateTime.Now.AddSeconds(60); printed is null && DateTime.Now < until; Thread.Sleep(500))
+            printed = outbox.GetFiles("*.pdf").FirstOrDefault(f => !before.Contains(f.Name) && f.Length > 0);
+        Assert.NotNull(printed);
+        Thread.Sleep(1000);
+        using var text = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{printed!.FullName}\" -") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        var lines = text.StandardOutput.ReadToEnd().Split('\n').Select(l => string.Join(" ", l.Split([' '], StringSplitOptions.RemoveEmptyEntries))).ToList();
+        // Text drawn into rectangles (values, table cells) lands where the preview puts it.
+        Assert.Contains("Patient Name Sample Patient Bill No ORD-SAMPLE-001", lines);
+        Assert.Contains("1 T-HB Hemoglobin Rs. 200.00", lines);
     }
 }

@@ -142,10 +142,23 @@ internal abstract class LabDocument : PrintDocument
         _page = 0;
     }
 
+    /// <summary>
+    /// Mono's printer graphics (libgdiplus) place and size text in points while shapes stay in
+    /// hundredths of an inch, so printed text lands 100/72 too far out and is clipped away from its
+    /// rectangles. Drawing in points, scaled back to hundredths of an inch, keeps the two together.
+    /// </summary>
+    internal static void MatchPrinterUnits(Graphics g)
+    {
+        if (Type.GetType("Mono.Runtime") is null) return;
+        g.PageUnit = GraphicsUnit.Point;
+        g.ScaleTransform(0.72f, 0.72f);
+    }
+
     protected override void OnPrintPage(PrintPageEventArgs e)
     {
         base.OnPrintPage(e);
         Graphics g = e.Graphics!;
+        if (!PrintController.IsPreview) MatchPrinterUnits(g);
         // On a real printer the graphics origin sits at the printer's hard margin while MarginBounds is
         // measured from the sheet edge, so shift the canvas back once before drawing. The preview draws
         // its own sheet without that offset and is left alone.

@@ -385,6 +385,7 @@ internal static class RecoveryKeySheet
         document.PrintPage += (_, e) =>
         {
             using var body = new Font("Consolas", 12f);
+            Printing.LabDocument.MatchPrinterUnits(e.Graphics);
             e.Graphics.DrawString(sheet, body, Brushes.Black, e.MarginBounds);
         };
 
