@@ -146,10 +146,12 @@ internal abstract class LabDocument : PrintDocument
     /// Mono's printer graphics (libgdiplus) place and size text in points while shapes stay in
     /// hundredths of an inch, so printed text lands 100/72 too far out and is clipped away from its
     /// rectangles. Drawing in points, scaled back to hundredths of an inch, keeps the two together.
+    /// Mono hands the same graphics to every page, so each page first drops the last one's transforms.
     /// </summary>
     internal static void MatchPrinterUnits(Graphics g)
     {
         if (Type.GetType("Mono.Runtime") is null) return;
+        g.ResetTransform();
         g.PageUnit = GraphicsUnit.Point;
         g.ScaleTransform(0.72f, 0.72f);
     }

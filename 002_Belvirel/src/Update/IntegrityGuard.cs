@@ -10,12 +10,13 @@ internal static class IntegrityGuard
     internal static string? InstallDirectoryOverride { get; set; }
 
     /// <summary>
-    /// The override wins whenever it is set. AppContext.BaseDirectory is used only when the process
-    /// path gives no directory.
+    /// The override wins whenever it is set. AppContext.BaseDirectory is used only when the
+    /// program's path gives no directory. The program's own file is asked for, since under Mono the
+    /// process is Mono's binary.
     /// </summary>
     public static string InstallDirectory =>
         InstallDirectoryOverride
-        ?? Path.GetDirectoryName(Environment.ProcessPath!)
+        ?? Path.GetDirectoryName(typeof(IntegrityGuard).Assembly.Location)
         ?? AppContext.BaseDirectory;
 
     /// <summary>

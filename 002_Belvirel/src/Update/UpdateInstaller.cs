@@ -97,8 +97,9 @@ internal static class UpdateInstaller
     public static void ApplyAndRelaunch(UpdatePlan plan)
     {
         var install = IntegrityGuard.InstallDirectory;
-        // The fallback name is used only when ProcessPath yields no file name.
-        var exeName = Path.GetFileName(Environment.ProcessPath!) ?? "CyneDex.exe";
+        // The fallback name is used only when the program's path yields no file name (under Mono the
+        // process is Mono's binary, so the program's own file is asked for).
+        var exeName = Path.GetFileName(typeof(IntegrityGuard).Assembly.Location) ?? "CyneDex.exe";
         var newExe = Path.Combine(install, exeName);
         // A unique script name keeps this script from colliding with another one.
         var script = Path.Combine(Path.GetTempPath(), "CyneDex-apply-update-" + Guid.NewGuid().ToString("N") + ".cmd");
