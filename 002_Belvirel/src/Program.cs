@@ -43,6 +43,7 @@ internal static class Program
         if (db == null)
             return;
         var store = new Store(db);
+        Theme.Load(store);
         if (!store.AuthEnabled)
         {
             using var create = new CreateAdminDialog(store);

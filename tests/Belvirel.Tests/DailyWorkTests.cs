@@ -298,6 +298,16 @@ public sealed class DailyWorkTests : Lab, IDisposable
             .Select(r => $"{r.Cells["code"].Value}|{r.Cells["name"].Value}|{r.Cells["tests"].Value}").Where(r => r.StartsWith("QX")));
     }
 
+    [Fact]
+    public void DownInManageParametersMovesOneParameterOnePlace()
+    {
+        using var dialog = new PanelParametersDialog(Store, CatalogPanels.Cbc);
+        var grid = F<DataGridView>(dialog, "_grid");
+        var before = Column(grid, "name");
+        Act(grid, "down", 2);
+        Assert.Equal([before[0], before[1], before[3], before[2], .. before.Skip(4)], Column(grid, "name"));
+    }
+
     // ---- inventory (job 9) ----
 
     [Fact]

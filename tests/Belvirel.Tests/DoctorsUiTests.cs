@@ -81,13 +81,6 @@ public sealed class DoctorsUiTests : Lab, IDisposable
         button.PerformClick();
     }
 
-    /// <summary>The grid's row action, as its strip passes it on.</summary>
-    static void Act(DataGridView grid, string key, int row)
-    {
-        var state = typeof(Ui).GetMethod("StateOf", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [grid])!;
-        Field<Action<string, DataGridViewRow>>(state, "OnAction")(key, grid.Rows[row]);
-    }
-
     static string Row(DataGridView grid, int row, params string[] columns) =>
         string.Join("|", columns.Select(c => grid.Rows[row].Cells[c].Value));
 
@@ -199,6 +192,28 @@ public sealed class DoctorsUiTests : Lab, IDisposable
             Assert.Equal(Store.Money(50), Row(Field<DataGridView>(view, "_settlementsGrid"), 0, "amount"));
             // The balances were reloaded before the voucher was offered (and declined).
             Assert.StartsWith("Settlement disbursed successfully.", _questions.Last());
+        });
+    }
+
+    [Fact]
+    public void LedgerForAllReferringDoctorsListsEveryDoctorsAccrualsNewestFirst()
+    {
+        var (doctor, glucose) = ApprovedDoctor();
+        var other = Store.SaveDoctor(new Doctor { Name = "Dr. Lena Ortiz" }).Id;
+        Store.ApproveDoctorCategoryRate(Store.SaveDoctorCategoryRate(other, glucose.CategoryId, 5, DateTime.Today.AddDays(-1), null, ""), "signed");
+        Order(Patient(), paidNow: 1000, doctor: doctor, lines: new LineInput("T", glucose.Id));
+        Order(Patient(), paidNow: 1000, doctor: other, lines: new LineInput("T", glucose.Id));
+
+        InCommissionView(view =>
+        {
+            var filter = Field<ComboBox>(view, "_ledgerDoctorFilter");
+            filter.SelectedIndex = 1;
+            filter.SelectedIndex = 0;
+            Assert.Equal("All Referring Doctors", filter.Text);
+            var ledger = Field<DataGridView>(view, "_ledgerGrid");
+            Assert.Equal([$"Dr. Lena Ortiz|{Store.Money(50)}", $"Dr. Ravi Menon|{Store.Money(100)}"],
+                Enumerable.Range(0, ledger.Rows.Count).Select(i => Row(ledger, i, "doc", "payable")));
+            Assert.StartsWith("Showing 2 transaction(s)", Field<Label>(view, "_ledgerSummary").Text);
         });
     }
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Belvirel.Data;
 using Belvirel.Licensing;
@@ -80,4 +81,11 @@ public abstract class Lab : IDisposable
         Store.CreateOrder(new OrderInput { PatientId = patient, Date = date, DoctorId = doctor, Discount = discount, PaidNow = paidNow, Lines = [.. lines] });
 
     internal OrderSummary Summary(long order) => Store.GetOrder(order).Summary;
+
+    /// <summary>The grid's row action, as its strip passes it on.</summary>
+    internal static void Act(DataGridView grid, string key, int row)
+    {
+        var state = typeof(Belvirel.UI.Ui).GetMethod("StateOf", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [grid])!;
+        ((Action<string, DataGridViewRow>)state.GetType().GetField("OnAction")!.GetValue(state)!)(key, grid.Rows[row]);
+    }
 }

@@ -486,18 +486,11 @@ public sealed partial class Store
         int j = i + direction;
         if (i < 0 || j < 0 || j >= order.Count) return false;
 
-        var a = order[i]; var b = order[j];
-        // Legacy rows share sort_order 0; give everything a position first so a swap is never a no-op on ties.
-        int sa = a.SortOrder > 0 ? a.SortOrder : (i + 1) * 10;
-        int sb = b.SortOrder > 0 ? b.SortOrder : (j + 1) * 10;
-        // When both ends tie, for example two rows at 20 with i = 2 and j = 3, they become 30 and
-        // 40 before the swap. Without this the two UPDATEs would write the same values back and
-        // the move would do nothing.
-        if (sa == sb) { sa = (i + 1) * 10; sb = (j + 1) * 10; }
-        // The swap writes b's position into a and a's into b, so after moving down a sorts where b
-        // was and b sorts where a was.
-        s.Exec("UPDATE tests SET sort_order = $o WHERE id = $id", ("$o", sb), ("$id", a.Id));
-        s.Exec("UPDATE tests SET sort_order = $o WHERE id = $id", ("$o", sa), ("$id", b.Id));
+        // Legacy rows share sort_order 0; give every peer its position in the current order, with
+        // the two swapped, so a swap is never a no-op on ties and the rest keep their places.
+        (order[i], order[j]) = (order[j], order[i]);
+        for (int k = 0; k < order.Count; k++)
+            s.Exec("UPDATE tests SET sort_order = $o WHERE id = $id", ("$o", (k + 1) * 10), ("$id", order[k].Id));
 
         WriteAudit(s, "catalog.edit", "test",
             testId.ToString(System.Globalization.CultureInfo.InvariantCulture), direction < 0 ? "moved up" : "moved down");

@@ -215,10 +215,14 @@ public sealed partial class Store
         SettledAmount = HasColumn(r, "settled_amount") ? r.Money("settled_amount") : 0m
     };
 
-    /// <summary>Retrieves all doctor-specific financial transactions with optional filter scoping.</summary>
+    /// <summary>Retrieves all doctor-specific financial transactions with optional filter scoping.
+    /// Doctor id 0 ("All Referring Doctors") lists every doctor's, newest first.</summary>
     public List<DoctorFinancialTransaction> ListDoctorTransactions(long doctorId, DateTime? from = null, DateTime? toExclusive = null, long? categoryId = null, string status = "")
     {
         Require("doctor_financial.view");
+        if (doctorId == 0)
+            return [.. ListDoctorBalances().SelectMany(d => ListDoctorTransactions(d.DoctorId, from, toExclusive, categoryId, status))
+                .OrderByDescending(t => t.PaymentDate).ThenByDescending(t => t.Id)];
         using var s = Db.Read();
         // Only the date part of payment_date is compared: from is inclusive and toExclusive is
         // exclusive. An empty status means any status.

@@ -53,7 +53,7 @@ internal sealed class AboutLicenceDialog : DialogBase
             integrity.Status is IntegrityStatus.Ok or IntegrityStatus.Skipped
                 ? Theme.Green : Theme.Red));
         grid.Add("", Lbl("Purchase or upgrade at https://vendor.example/laboratory — then import the signed licence they return.", false, Theme.Muted));
-        var actions = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 8, 0, 0) };
+        var actions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, Margin = new Padding(0, 8, 0, 0) };
         actions.Controls.Add(Ui.Btn("Trial Status…", Kind.Secondary, () =>
         {
             using var dialog = new TrialStatusDialog(store);

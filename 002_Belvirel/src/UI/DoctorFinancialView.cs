@@ -153,7 +153,7 @@ internal sealed class DoctorFinancialView : UserControl
         Ui.Col(_balancesGrid, "settled", "TOTAL SETTLED", 120, right: true);
         Ui.Col(_balancesGrid, "adj", "ADJUSTMENTS", 110, right: true);
         Ui.Col(_balancesGrid, "outstanding", "NET OUTSTANDING", 130, right: true);
-        Ui.ActStrip(_balancesGrid, "ACTIONS", 170, new Ui.ActItem("ledger", "Ledger"), new Ui.ActItem("settle", "Settle Payout"), new Ui.ActItem("edit", "Edit"));
+        Ui.ActStrip(_balancesGrid, "ACTIONS", 220, new Ui.ActItem("ledger", "Ledger"), new Ui.ActItem("settle", "Settle Payout"), new Ui.ActItem("edit", "Edit"));
         Ui.OnAction(_balancesGrid, (act, row) =>
         {
             DoctorBalanceOverview bal = Ui.Item<DoctorBalanceOverview>(row);
@@ -547,7 +547,7 @@ internal sealed class DoctorFinancialView : UserControl
         Ui.Col(_settlementsGrid, "user", "DISBURSED BY", 110);
         Ui.Col(_settlementsGrid, "notes", "NOTES", 180, true);
 
-        Ui.ActStrip(_settlementsGrid, "ACTIONS", 170, new Ui.ActItem("print", "Print Voucher"), new Ui.ActItem("alloc", "Allocations"));
+        Ui.ActStrip(_settlementsGrid, "ACTIONS", 200, new Ui.ActItem("print", "Print Voucher"), new Ui.ActItem("alloc", "Allocations"));
         Ui.OnAction(_settlementsGrid, (act, row) =>
         {
             DoctorSettlement s = Ui.Item<DoctorSettlement>(row);

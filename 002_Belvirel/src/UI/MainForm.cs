@@ -438,16 +438,18 @@ internal sealed partial class MainForm : Form
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
-            RowCount = Pages.Length,
+            RowCount = Pages.Length + 1,
             BackColor = Color.Transparent,
             Padding = new Padding(12, 6, 12, 6),
             GrowStyle = TableLayoutPanelGrowStyle.FixedSize
         };
         menu.Paint += (_, e) => PaintNavAligned(menu, e);
         menu.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        // Each of the fixed rows is 48 logical pixels high, one per page.
+        // Each of the fixed rows is 48 logical pixels high, one per page; an empty last row takes
+        // the height left, which the table would otherwise give to the last page's row.
         for (var i = 0; i < Pages.Length; i++)
             menu.RowStyles.Add(new RowStyle(SizeType.Absolute, LogicalToDeviceUnits(48)));
+        menu.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         for (var i = 0; i < Pages.Length; i++)
         {
             // Declared inside the loop, so each Click handler captures its own page.

@@ -99,7 +99,7 @@ internal static class SecureUi
         using var dialog = new OpenFileDialog
         {
             Title = "Restore from a backup",
-            Filter = "CyneDex backups (*.apmdxbak;*.apmdxexport;*.db)|*.apmdxbak;*.apmdxexport;*.db|All files (*.*)|*.*",
+            Filter = "CyneDex backups (*.apmdxbak;*.apmedxbak;*.apmdxexport;*.db)|*.apmdxbak;*.apmedxbak;*.apmdxexport;*.db|All files (*.*)|*.*",
         };
         return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.FileName : null;
     }
