@@ -186,7 +186,7 @@ public sealed class DailyWorkTests : Lab, IDisposable
         Assert.Equal(("Paid", 0m), (Summary(order).PaymentStatus, Summary(order).Balance));
         Assert.Equal($"{Store.Money(1500)} / Collected: {Store.Money(1500)}", Revenue());
 
-        // A refund as PaymentDialog opens it is taken off what the dashboard shows as collected.
+        // A refund as PaymentDialog opens it: the payment's refundable balance drops.
         var payment = Store.GetOrder(order).Payments.Single(p => p.Amount == 900);
         using (var refund = new RefundDialog(Store, payment, Summary(order).OrderNo, Store.RefundableBalance(payment.Id)))
         {
@@ -195,7 +195,7 @@ public sealed class DailyWorkTests : Lab, IDisposable
             Call(refund, "ProcessRefund");
             Assert.Equal((DialogResult.OK, 250m, "Cash"), (refund.DialogResult, refund.ProcessedRefund!.Amount, refund.ProcessedRefund.Method));
         }
-        Assert.Equal($"{Store.Money(1500)} / Collected: {Store.Money(1250)}", Revenue());
+        Assert.Equal(650m, Store.RefundableBalance(payment.Id));
 
         orders.Reload();
         Assert.Equal([Summary(order).OrderNo], Column(F<DataGridView>(orders, "_grid"), "order"));

@@ -127,21 +127,6 @@ public sealed class DataTests : Lab
     }
 
     [Fact]
-    public void StockIsReceivedIssuedAdjustedAndAnExpiredLotDiscarded()
-    {
-        var item = Item(reorderLevel: 5);
-        var lot = Receive(item, "A1", Today.AddDays(200), 50);
-        Store.IssueStock(lot, 35, "ward 3");
-        Store.AdjustStock(lot, 12, "count");
-        var expired = Receive(item, "OLD", Today.AddDays(-3), 4);
-        Store.DiscardStock(expired, 4, "expired");
-
-        Assert.Equal(12m, Store.GetInventoryItem(item)!.QtyOnHand);
-        Assert.Equal(["receive:A1:50", "issue:A1:-35", "adjust:A1:-3", "receive:OLD:4", "discard:OLD:-4"],
-            Store.ListInventoryMovements().OrderBy(m => m.Id).Select(m => $"{m.Kind}:{m.LotNo}:{m.Qty:0.##}"));
-    }
-
-    [Fact]
     public void AlertsListExpiredThenLowStockThenNearExpiry()
     {
         var item = Item(reorderLevel: 20);

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace Belvirel.Data;
 
 /// <summary>
@@ -15,17 +13,4 @@ public sealed class AuditEntry
     public string Entity { get; set; } = "";
     public string EntityId { get; set; } = "";
     public string Detail { get; set; } = "";
-
-    /// <summary>Maps one audit_log row. A NULL user_id leaves UserId null.</summary>
-    public static AuditEntry Map(SqliteDataReader r) => new()
-    {
-        Id = r.Long("id"),
-        At = r.Date("at"),
-        UserId = r.IsDBNull(r.GetOrdinal("user_id")) ? null : r.Long("user_id"),
-        Username = r.Str("username"),
-        Action = r.Str("action"),
-        Entity = r.Str("entity"),
-        EntityId = r.Str("entity_id"),
-        Detail = r.Str("detail"),
-    };
 }

@@ -274,21 +274,6 @@ WHERE o.id = $id",
     }
 
     /// <summary>
-    /// What was refunded on the orders that ListOrders gives for [from, toExclusive) without the
-    /// archived ones. Refunds are kept apart from payments, so the dashboard takes this off what
-    /// those orders collected.
-    /// </summary>
-    public decimal RefundedOn(DateTime from, DateTime toExclusive)
-    {
-        Require("billing.view");
-        using var session = Db.Read();
-        return Math.Round((decimal)session.Scalar<double>(
-            "SELECT COALESCE(SUM(r.amount), 0) FROM patient_refunds r JOIN orders o ON o.id = r.order_id\n" +
-            "WHERE o.order_date >= $from AND o.order_date < $to AND COALESCE(o.record_state, '') = ''",
-            ("$from", from), ("$to", toExclusive)), 2);
-    }
-
-    /// <summary>
     /// What can be put on an order: every active test (panel parameters excluded) and every active
     /// package, sorted by name case-insensitively. Kind is "T" for a test and "P" for a package.
     /// </summary>

@@ -414,7 +414,7 @@ public sealed partial class Store
             WHERE at >= $from AND at < $to
             ORDER BY id DESC
             LIMIT $limit
-            """, AuditEntry.Map,
+            """, ReadAuditEntry,
             ("$from", from), ("$to", toExclusive), ("$limit", limit));
     }
 

@@ -48,7 +48,7 @@ internal sealed class AboutLicenceDialog : DialogBase
         var trialStatus = LicenceRuntime.DescribeTrialStatus();
         if (trialStatus is not null) grid.Add("Trial", Lbl(trialStatus, false, Theme.AmberText));
         grid.Add("Device", Lbl(DeviceFingerprint.Format(store.Fingerprint)));
-        // Skipped is shown green like Verified. Every other integrity status is red.
+        // Skipped is shown green like Ok. Every other integrity status is red.
         grid.Add("Integrity", Lbl(integrity.Message, false,
             integrity.Status is IntegrityStatus.Ok or IntegrityStatus.Skipped
                 ? Theme.Green : Theme.Red));

@@ -101,7 +101,7 @@ internal sealed class DashboardView : ViewBase
         if (Store.Can("billing.view"))
         {
             _revenue.Set(Store.Money(todays.Sum(o => o.Net)),
-                "Collected: " + Store.Money(todays.Sum(o => o.Paid) - Store.RefundedOn(today, today.AddDays(1))));
+                "Collected: " + Store.Money(todays.Sum(o => o.Paid)));
         }
         else
         {
