@@ -87,14 +87,6 @@ public sealed class DoctorsUiTests : Lab, IDisposable
     void InCommissionView(Action<DoctorFinancialView> work) =>
         Modal<Form>(() => Click(_dashboard, "Doctor Commission"), host => work(host.Controls.OfType<DoctorFinancialView>().Single()));
 
-    (long Doctor, LabTest Glucose) ApprovedDoctor()
-    {
-        var bio = Category("Metabolic");
-        var doctor = Store.SaveDoctor(new Doctor { Name = "Dr. Ravi Menon" }).Id;
-        Store.ApproveDoctorCategoryRate(Store.SaveDoctorCategoryRate(doctor, bio, 10, DateTime.Today.AddDays(-1), null, ""), "signed");
-        return (doctor, Test(bio, "GLU", 1000));
-    }
-
     // ---- doctor commission ----
 
     [Fact]

@@ -82,6 +82,15 @@ public abstract class Lab : IDisposable
 
     internal OrderSummary Summary(long order) => Store.GetOrder(order).Summary;
 
+    /// <summary>A referring doctor with an approved 10% rate on Metabolic, and its 1000 GLU test.</summary>
+    internal (long Doctor, LabTest Glucose) ApprovedDoctor()
+    {
+        var bio = Category("Metabolic");
+        var doctor = Store.SaveDoctor(new Doctor { Name = "Dr. Ravi Menon" }).Id;
+        Store.ApproveDoctorCategoryRate(Store.SaveDoctorCategoryRate(doctor, bio, 10, DateTime.Today.AddDays(-1), null, ""), "signed");
+        return (doctor, Test(bio, "GLU", 1000));
+    }
+
     /// <summary>The grid's row action, as its strip passes it on.</summary>
     internal static void Act(DataGridView grid, string key, int row)
     {

@@ -228,10 +228,8 @@ public sealed class PrintingTests : Lab
     [Fact]
     public void DoctorStatementAndVoucherFromTheDoctorViewDrawOneRowPerEntryAndPaginate()
     {
-        var bio = Category("Metabolic");
-        var doctor = Store.SaveDoctor(new Doctor { Name = "Dr. Ravi Menon" }).Id;
-        Store.ApproveDoctorCategoryRate(Store.SaveDoctorCategoryRate(doctor, bio, 10, DateTime.Today.AddDays(-1), null, ""), "signed");
-        var order = Order(Patient(), 600, doctor: doctor, lines: new LineInput("T", Test(bio, "GLU", 1000).Id));
+        var (doctor, glucose) = ApprovedDoctor();
+        var order = Order(Patient(), 600, doctor: doctor, lines: new LineInput("T", glucose.Id));
         Store.AddPayment(order, 400, "Cash");
         var settlement = Store.CreateDoctorSettlement(doctor, 80, "Bank", "TT-9");
 
