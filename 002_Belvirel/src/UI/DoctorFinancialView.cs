@@ -188,6 +188,7 @@ internal sealed class DoctorFinancialView : UserControl
         TableLayoutPanel kpiStrip = new() { Dock = DockStyle.Top, Height = 72, ColumnCount = 4, RowCount = 1, Padding = new Padding(8, 4, 8, 4) };
         // Four equal 25% columns, one for each KPI card.
         for (int i = 0; i < 4; i++) kpiStrip.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
+        kpiStrip.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         kpiStrip.Controls.Add(KpiCard("TOTAL ACCRUED PAYABLE", _cardAccrued), 0, 0);
         kpiStrip.Controls.Add(KpiCard("TOTAL SETTLED PAYOUTS", _cardSettled), 1, 0);
         kpiStrip.Controls.Add(KpiCard("NET ADJUSTMENTS", _cardAdjusted), 2, 0);
