@@ -84,7 +84,7 @@ public static class UpdatePackage
             $"min={claims.MinVersion.Trim()}\n" +
             $"channel={claims.Channel.Trim().ToLowerInvariant()}\n" +
             $"notes={NormalizeNotes(claims.Notes)}\n" +
-            $"issued={claims.IssuedUtc.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}\n" +
+            $"issued={claims.IssuedUtc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}\n" +
             $"files=\n{files}\n";
         return Encoding.UTF8.GetBytes(text);
     }
@@ -296,7 +296,7 @@ public static class UpdatePackage
             }
             return true;
         }
-        catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException or UnauthorizedAccessException or FormatException)
         {
             error = "The update package could not be read.";
             return false;
