@@ -61,6 +61,10 @@ internal static class AutoBackup
 
             // The daily file is written first because the weekly copy is taken from it.
             protection.BackupTo(dailyPath);
+            if (!BackupRotation.IsIntact(dailyPath))
+            {
+                throw new LabException("The daily backup file could not be verified after creation.");
+            }
 
             string? copiedWeekly = null;
             // The first intact weekly copy of an ISO week is kept for the whole week; it is
