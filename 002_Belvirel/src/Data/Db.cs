@@ -62,7 +62,7 @@ public sealed class Db
         // first.
         if (File.Exists(destination)) File.Delete(destination);
         using var session = Read();
-        session.Exec("VACUUM INTO $dest", ("$dest", destination));
+        session.Exec("VACUUM INTO $dest", ("$dest", FileUri(destination)));
     }
 
     /// <summary>Drops every pooled OS handle — required before the files can be replaced.</summary>
