@@ -519,6 +519,8 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         // Renames the category row and the category text stored on existing orders. This must run
         // before the U- tests below look up "Physical Examination".
         EIdx("UPDATE categories SET name = $n WHERE name = $old COLLATE NOCASE", ("$n", "Physical Examination"), ("$old", "Macroscopic Examination"));
+        if (categories.Remove("Macroscopic Examination", out var renamedCategoryId))
+            categories["Physical Examination"] = renamedCategoryId;
         EIdx("UPDATE order_tests SET category = $n WHERE category = $old COLLATE NOCASE", ("$n", "Physical Examination"), ("$old", "Macroscopic Examination"));
 
         T("U-COLOR", "Color", "Physical Examination", "", "", null, null, 7, null, null, "Pale yellow to yellow", refresh: true);
