@@ -283,10 +283,14 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, $rt, $p, $a, $
             tr.Exec("INSERT INTO package_tests(package_id, test_id, sort_order) VALUES($p, $t, $so)",
                 ("$p", pkgId), ("$t", tid), ("$so", so));
 
-        // Parameter tests removed from this package are deleted, or deactivated if orders still use them.
+        // Parameter tests removed from this package and linked to no other package are deleted, or deactivated if orders still use them.
         var savedTestIds = savedOrders.Select(x => x.Item1).ToList();
         foreach (var oldId in oldParamIds.Where(id => !savedTestIds.Contains(id)))
         {
+            if (tr.Scalar<long>("SELECT COALESCE(is_panel_param, 0) FROM tests WHERE id = $id", ("$id", oldId)) != 1)
+                continue;
+            if (tr.Scalar<long>("SELECT COUNT(*) FROM package_tests WHERE test_id = $id", ("$id", oldId)) > 0)
+                continue;
             var inOrder = tr.Scalar<long>("SELECT COUNT(*) FROM order_tests WHERE test_id = $id", ("$id", oldId)) > 0;
             if (!inOrder) tr.Exec("DELETE FROM tests WHERE id = $id", ("$id", oldId));
             else tr.Exec("UPDATE tests SET active = 0 WHERE id = $id", ("$id", oldId));
