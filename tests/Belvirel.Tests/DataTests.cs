@@ -164,6 +164,8 @@ public sealed class DataTests : Lab
         Assert.Equal("Draft", Store.GetDoctorCategoryRate(rate).ApprovalStatus);
         Store.ApproveDoctorCategoryRate(rate, "signed agreement");
         Assert.Equal("Approved", Store.GetDoctorCategoryRate(rate).ApprovalStatus);
+        // A second agreement from the same day could not be told apart from this one.
+        Assert.Throws<LabException>(() => Store.SaveDoctorCategoryRate(doctor, glucose.CategoryId, 20, Today.AddDays(-1), null, ""));
 
         var order = Order(Patient(), paidNow: 600, doctor: doctor, lines: new LineInput("T", glucose.Id));
         Store.AddPayment(order, 400, "Cash");

@@ -280,13 +280,17 @@ public sealed partial class Store
         foreach (var ar in activeRates)
         {
             // Only open agreements that started strictly before the new start date are closed. An
-            // open agreement starting on or after the new start stays open, so two open agreements
-            // for the same pair can then coexist.
+            // open agreement starting after the new start stays open and takes over from its own
+            // start; one starting on the same day is refused, as it could not be told apart.
             if (effectiveFrom.Date > ar.EffFrom.Date)
             {
                 // close the old one
                 db.Exec("UPDATE doctor_category_rates SET effective_to = $to, updated_at = $now WHERE id = $id",
                         ("$to", effectiveFrom.Date.AddDays(-1)), ("$now", now), ("$id", ar.Id));
+            }
+            else if (effectiveFrom.Date == ar.EffFrom.Date)
+            {
+                throw new LabException("An open rate agreement for this doctor and category already starts on this Effective From date.");
             }
         }
 
