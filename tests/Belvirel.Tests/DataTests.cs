@@ -215,6 +215,8 @@ public sealed class DataTests : Lab
         Order(patient, paidNow: 450, date: new DateTime(2025, 3, 3, 9, 0, 0), discount: 50, lines: [new("T", hb.Id), new("T", wbc.Id)]);
         Order(patient, paidNow: 100, date: new DateTime(2025, 3, 5, 17, 30, 0), lines: new LineInput("T", hb.Id));
         Order(patient, paidNow: 0, date: new DateTime(2025, 3, 8), lines: new LineInput("T", hb.Id));
+        // A voided order of the period counts nowhere in the report.
+        Store.ArchiveOrder(Order(patient, paidNow: 300, date: new DateTime(2025, 3, 4), lines: new LineInput("T", hb.Id)), "Voided", "entered twice");
 
         var report = Store.GetRevenueReport(new DateTime(2025, 3, 1), new DateTime(2025, 3, 8));
         Assert.Equal((2, 3, 800m, 50m, 750m, 550m, 200m),

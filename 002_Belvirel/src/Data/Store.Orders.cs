@@ -63,6 +63,7 @@ ORDER BY o.order_date DESC, o.id DESC",
        (SELECT COUNT(*) FROM order_tests WHERE order_id = o.id AND result IS NOT NULL) AS done_count
 FROM orders o JOIN patients p ON p.id = o.patient_id
 WHERE o.order_date >= $from AND o.order_date < $to
+  AND COALESCE(o.record_state, '') = ''
 ORDER BY o.order_date ASC",
             MapSummary,
             ("$from", from), ("$to", toExclusive));
@@ -92,6 +93,7 @@ LEFT JOIN categories c ON c.id = t.category_id
 LEFT JOIN packages p ON p.code = ol.code
 LEFT JOIN categories cp ON cp.id = p.category_id
 WHERE o.order_date >= $from AND o.order_date < $to
+  AND COALESCE(o.record_state, '') = ''
 GROUP BY ol.code, ol.name, ol.kind
 ORDER BY total_rev DESC, qty DESC",
             r => new TestRevenueItem
