@@ -172,6 +172,8 @@ public sealed class SettingsTests : Lab, IDisposable
         Store.SignOut();
         Assert.Null(Store.TrySignIn("admin", "1234"));
         Assert.NotNull(Store.TrySignIn("admin", "5678"));
+        // The only admin account keeps an admin role, so someone can still manage users.
+        Assert.Throws<LabException>(() => Store.UpdateUser(Store.User!.Id, "Lab Admin", RoleId.Receptionist, true));
         Store.SignOut();
         var desk = Store.TrySignIn("desk", "4321");
         Assert.Equal((RoleId.Receptionist, true), (desk?.RoleId, desk?.MustChangePassword));

@@ -144,8 +144,10 @@ public sealed partial class Store
         var existing = s.Query("SELECT * FROM users WHERE id = $id", MapUser, ("$id", id)).FirstOrDefault()
                        ?? throw new LabException("This user account no longer exists.");
 
-        // Deactivating an admin-role account needs at least one other active admin-role account.
-        if (!active && existing.RoleId is "super_admin" or "lab_admin")
+        // Deactivating an admin-role account, or moving it to a non-admin role, needs at least one
+        // other active admin-role account.
+        if ((existing.RoleId is "super_admin" or "lab_admin")
+            && (!active || roleId is not ("super_admin" or "lab_admin")))
             EnsureAnotherAdmin(s, id);
         // Checked after the admin rule, so the last admin deactivating themselves sees the admin
         // message.
