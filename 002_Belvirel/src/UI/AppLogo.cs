@@ -23,7 +23,8 @@ internal static class AppLogo
                 using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Belvirel.Assets.BrandLogo.png");
                 if (stream != null)
                 {
-                    _cached = Image.FromStream(stream);
+                    using var loaded = Image.FromStream(stream);
+                    _cached = new Bitmap(loaded);
                     return _cached;
                 }
             }
