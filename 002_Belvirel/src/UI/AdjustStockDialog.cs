@@ -15,9 +15,9 @@ internal sealed class AdjustStockDialog : DialogBase
         // Not capped to the current quantity, because a count correction can raise stock as well
         // as lower it.
         _qty = InventoryItemDialog.QtyBox(1_000_000);
-        // NumericUpDown throws when Value exceeds Maximum. A lot holding more than the box allows
-        // therefore opens showing the cap.
-        _qty.Value = Math.Min(lot.QtyOnHand, _qty.Maximum);
+        // NumericUpDown throws when Value lies outside Minimum to Maximum. A lot holding more than
+        // the box allows therefore opens showing the cap, and a negative lot opens at 0.
+        _qty.Value = Math.Max(Math.Min(lot.QtyOnHand, _qty.Maximum), _qty.Minimum);
         _note = new TextBox { MaxLength = 160, PlaceholderText = "Physical count correction" };
 
         var g = new FormGrid(140);

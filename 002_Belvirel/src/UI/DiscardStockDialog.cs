@@ -20,7 +20,7 @@ internal sealed class DiscardStockDialog : DialogBase
         // when the lot is empty or negative.
         _qty.Maximum = Math.Max(lot.QtyOnHand, 0.01m);
         // Defaults to discarding the whole lot.
-        _qty.Value = lot.QtyOnHand;
+        _qty.Value = Math.Max(lot.QtyOnHand, _qty.Minimum);
         _note = new TextBox { MaxLength = 160, PlaceholderText = "e.g. Expired / damaged" };
 
         var g = new FormGrid(120);
