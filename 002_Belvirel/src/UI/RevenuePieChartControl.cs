@@ -57,6 +57,7 @@ internal sealed class RevenuePieChartControl : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
         g.Clear(BackColor);
+        _slices.Clear();
 
         // The empty message appears only when there are neither orders nor categories. Categories
         // with zero total revenue fall through to the pie's own empty text.
