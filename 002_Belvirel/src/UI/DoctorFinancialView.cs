@@ -501,7 +501,7 @@ internal sealed class DoctorFinancialView : UserControl
         foreach (DoctorFinancialTransaction t in txns)
         {
             string refund = t.RefundId.HasValue ? $"PRFD-{t.RefundId.Value}" : "-";
-            sb.AppendLine($"\"{t.PaymentDate:yyyy-MM-dd HH:mm}\",\"{t.TransactionNo}\",\"{t.DoctorName}\",\"{t.OrderNo}\",\"{t.CategoryName}\",\"{t.TestName}\",{t.GrossLineAmount},{t.AllocatedDiscount},{t.EligibleCollected},{t.AppliedRatePercent},{t.CalculatedPayable},\"{t.Status}\",\"{refund}\"");
+            sb.AppendLine(FormattableString.Invariant($"\"{t.PaymentDate:yyyy-MM-dd HH:mm}\",\"{t.TransactionNo}\",\"{t.DoctorName}\",\"{t.OrderNo}\",\"{t.CategoryName.Replace("\"", "\"\"")}\",\"{t.TestName.Replace("\"", "\"\"")}\",{t.GrossLineAmount},{t.AllocatedDiscount},{t.EligibleCollected},{t.AppliedRatePercent},{t.CalculatedPayable},\"{t.Status}\",\"{refund}\""));
         }
 
         // Encoding.UTF8 makes File.WriteAllText start the file with a UTF-8 byte-order mark.

@@ -237,11 +237,11 @@ internal sealed class RevenueReportDialog : DialogBase
             // Amounts are written unquoted with two decimals, e.g. 1234.5 → 1234.50.
             sb.AppendLine($"\"Total Orders\",{_currentReport.TotalOrders}");
             sb.AppendLine($"\"Total Tests\",{_currentReport.TotalTests}");
-            sb.AppendLine($"\"Gross Billed\",{_currentReport.GrossBilled:F2}");
-            sb.AppendLine($"\"Total Discounts\",{_currentReport.TotalDiscount:F2}");
-            sb.AppendLine($"\"Net Revenue\",{_currentReport.NetBilled:F2}");
-            sb.AppendLine($"\"Total Collected\",{_currentReport.TotalCollected:F2}");
-            sb.AppendLine($"\"Balance Due\",{_currentReport.BalanceDue:F2}");
+            sb.AppendLine(FormattableString.Invariant($"\"Gross Billed\",{_currentReport.GrossBilled:F2}"));
+            sb.AppendLine(FormattableString.Invariant($"\"Total Discounts\",{_currentReport.TotalDiscount:F2}"));
+            sb.AppendLine(FormattableString.Invariant($"\"Net Revenue\",{_currentReport.NetBilled:F2}"));
+            sb.AppendLine(FormattableString.Invariant($"\"Total Collected\",{_currentReport.TotalCollected:F2}"));
+            sb.AppendLine(FormattableString.Invariant($"\"Balance Due\",{_currentReport.BalanceDue:F2}"));
             sb.AppendLine();
 
             // Test Breakdown
@@ -253,7 +253,7 @@ internal sealed class RevenueReportDialog : DialogBase
                 var t = _currentReport.TestItems[i];
                 // Quotes inside the test name are doubled for CSV quoting, so 5" Swab becomes 5""
                 // Swab. The share is written with two decimals and a % sign, e.g. 12.345 → 12.35%.
-                sb.AppendLine($"\"{i + 1}\",\"{t.Code}\",\"{t.Name.Replace("\"", "\"\"")}\",\"{t.Category}\",\"{t.Kind}\",{t.Count},{t.UnitPrice:F2},{t.TotalRevenue:F2},{t.PercentOfTotal:F2}%");
+                sb.AppendLine(FormattableString.Invariant($"\"{i + 1}\",\"{t.Code.Replace("\"", "\"\"")}\",\"{t.Name.Replace("\"", "\"\"")}\",\"{t.Category.Replace("\"", "\"\"")}\",\"{t.Kind}\",{t.Count},{t.UnitPrice:F2},{t.TotalRevenue:F2},{t.PercentOfTotal:F2}%"));
             }
             sb.AppendLine();
 
@@ -262,7 +262,7 @@ internal sealed class RevenueReportDialog : DialogBase
             sb.AppendLine("\"Category\",\"Total Tests\",\"Total Revenue\",\"% Share\"");
             foreach (var c in _currentReport.CategoryItems)
             {
-                sb.AppendLine($"\"{c.Category}\",{c.TestCount},{c.TotalRevenue:F2},{c.PercentOfTotal:F2}%");
+                sb.AppendLine(FormattableString.Invariant($"\"{c.Category.Replace("\"", "\"\"")}\",{c.TestCount},{c.TotalRevenue:F2},{c.PercentOfTotal:F2}%"));
             }
 
             // Encoding.UTF8 writes a byte-order mark, which helps spreadsheet programs detect
