@@ -2,7 +2,7 @@ namespace Belvirel.Data;
 
 // ---------------------------------------------------------------------------
 // Referring doctors and their commission finances. Plain records filled by the Store
-// (Store.Doctors.cs, Store.6.cs, Store.7.cs). Money is decimal, rounded to 2 places on read.
+// (Store.Doctors.cs, Store.RefundsAndSettlements.cs, Store.RateHistoryAndInventory.cs). Money is decimal, rounded to 2 places on read.
 // Property defaults follow the column defaults in the doctors tables of Schema.cs.
 // ---------------------------------------------------------------------------
 
