@@ -81,11 +81,11 @@ internal sealed class BillDocument : LabDocument
                 {
                     // Cells start 4 below the row top, which is part of the 8 added to the
                     // measured height.
-                    var pad = r.Height - 4;
-                    g.DrawString(number, FBody, TextBrush, Cell(r, r.Top + 4, pad, 0, NoTo));
-                    g.DrawString(line.Code, FBody, TextBrush, Cell(r, r.Top + 4, pad, NoTo, CodeTo));
-                    g.DrawString(name, FBody, TextBrush, Cell(r, r.Top + 4, pad, CodeTo, NameTo));
-                    g.DrawString(Lab.Money(line.Price), FBody, TextBrush, Cell(r, r.Top + 4, pad, NameTo, 1), Far);
+                    var cellHeight = r.Height - 4;
+                    g.DrawString(number, FBody, TextBrush, Cell(r, r.Top + 4, cellHeight, 0, NoTo));
+                    g.DrawString(line.Code, FBody, TextBrush, Cell(r, r.Top + 4, cellHeight, NoTo, CodeTo));
+                    g.DrawString(name, FBody, TextBrush, Cell(r, r.Top + 4, cellHeight, CodeTo, NameTo));
+                    g.DrawString(Lab.Money(line.Price), FBody, TextBrush, Cell(r, r.Top + 4, cellHeight, NameTo, 1), Far);
                     // The rule sits half a unit above the bottom so it is drawn inside this row
                     // rather than the next.
                     g.DrawLine(HairPen, r.Left, r.Bottom - 0.5f, r.Right, r.Bottom - 0.5f);

@@ -82,8 +82,7 @@ internal abstract class LabDocument : PrintDocument
         try
         {
             // Thermal paper is smaller than the standard forms, so its size comes from the report templates.
-            PaperSize p = ReportTemplates.ThermalPaperSize();
-            DefaultPageSettings.PaperSize = p;
+            DefaultPageSettings.PaperSize = ReportTemplates.ThermalPaperSize();
             DefaultPageSettings.Landscape = false;
         }
         catch (InvalidPrinterException) { }
@@ -338,18 +337,18 @@ internal abstract class LabDocument : PrintDocument
 
     protected virtual void DrawFooter(Graphics g, RectangleF area)
     {
-        const float pageWidth = 60f;
+        const float pageNumberWidth = 60f;
         // On pre-printed stationery only the page number is printed; the rule, note and credit
         // line are skipped.
         if (Lab.UsePrePrintedPaper)
         {
-            g.DrawString($"Page {_page}", FSmall, MutedBrush, new RectangleF(area.Right - pageWidth, area.Top + 10f, pageWidth, 14f), Far);
+            g.DrawString($"Page {_page}", FSmall, MutedBrush, new RectangleF(area.Right - pageNumberWidth, area.Top + 10f, pageNumberWidth, 14f), Far);
             return;
         }
         g.DrawLine(HairPen, area.Left, area.Top + 6f, area.Right, area.Top + 6f);
         // The note's width excludes the 60-wide page-number slot, so the two do not overlap.
-        g.DrawString(FooterNote, FSmall, MutedBrush, new RectangleF(area.Left, area.Top + 10f, area.Width - pageWidth, 14f));
-        g.DrawString($"Page {_page}", FSmall, MutedBrush, new RectangleF(area.Right - pageWidth, area.Top + 10f, pageWidth, 14f), Far);
+        g.DrawString(FooterNote, FSmall, MutedBrush, new RectangleF(area.Left, area.Top + 10f, area.Width - pageNumberWidth, 14f));
+        g.DrawString($"Page {_page}", FSmall, MutedBrush, new RectangleF(area.Right - pageNumberWidth, area.Top + 10f, pageNumberWidth, 14f), Far);
         g.DrawString("Powered by: CyneDex-labvendor.example", FSmall, MutedBrush, new RectangleF(area.Left, area.Top + 22f, area.Width, 12f), Center);
     }
 
@@ -407,7 +406,7 @@ internal abstract class LabDocument : PrintDocument
             return box.Bottom + 8f;
         }
         float rowH = Lab.IsModernReport ? 18f : 19.5f;
-        float labelWidth2 = Lab.IsModernReport ? 84f : 88f;
+        float pairLabelWidth = Lab.IsModernReport ? 84f : 88f;
         float padX = 6f;
         // The height fits the longer column plus 6 padding top and bottom: 5 classic rows give 5 ×
         // 19.5 + 12 = 109.5.
@@ -417,15 +416,15 @@ internal abstract class LabDocument : PrintDocument
         bool showBarcode = !showLegacyQr && !string.IsNullOrWhiteSpace(barcode) && !Lab.IsThermalDocument;
         // The QR slot is a square 4 narrower than the box height, and a barcode gets a fixed 145.
         // Either adds an 8 gap, and the info box shrinks by both.
-        float phoneNameSize = showLegacyQr ? boxH - 4f : showBarcode ? 145f : 0f;
-        float phoneNameReserve = showLegacyQr || showBarcode ? 8f : 0f;
-        float width = area.Width - phoneNameSize - phoneNameReserve;
-        RectangleF box2 = new(area.Left, y, width, boxH);
+        float sideSlotSize = showLegacyQr ? boxH - 4f : showBarcode ? 145f : 0f;
+        float sideSlotGap = showLegacyQr || showBarcode ? 8f : 0f;
+        float width = area.Width - sideSlotSize - sideSlotGap;
+        RectangleF infoBox = new(area.Left, y, width, boxH);
         if (!Lab.IsModernReport)
         {
-            g.FillRectangle(BoxBrush, box2);
+            g.FillRectangle(BoxBrush, infoBox);
         }
-        g.DrawRectangle(HairPen, box2.X, box2.Y, box2.Width, box2.Height);
+        g.DrawRectangle(HairPen, infoBox.X, infoBox.Y, infoBox.Width, infoBox.Height);
         // Each column takes half of the shrunken width, so both stay clear of the QR or barcode
         // slot.
         float half = width / 2f;
@@ -433,7 +432,7 @@ internal abstract class LabDocument : PrintDocument
         DrawPairs(right, area.Left + half + padX);
         if (showLegacyQr)
         {
-            RectangleF qrBox = new(area.Right - phoneNameSize, y, phoneNameSize, boxH);
+            RectangleF qrBox = new(area.Right - sideSlotSize, y, sideSlotSize, boxH);
             if (!Lab.IsModernReport) g.FillRectangle(BoxBrush, qrBox);
             g.DrawRectangle(HairPen, qrBox.X, qrBox.Y, qrBox.Width, qrBox.Height);
             // qrPayload is non-null here because showLegacyQr required it to be non-blank.
@@ -441,13 +440,13 @@ internal abstract class LabDocument : PrintDocument
         }
         else if (showBarcode)
         {
-            RectangleF barcodeBox = new(area.Right - phoneNameSize, y, phoneNameSize, boxH);
+            RectangleF barcodeBox = new(area.Right - sideSlotSize, y, sideSlotSize, boxH);
             if (!Lab.IsModernReport) g.FillRectangle(BoxBrush, barcodeBox);
             g.DrawRectangle(HairPen, barcodeBox.X, barcodeBox.Y, barcodeBox.Width, barcodeBox.Height);
             Barcode128.Draw(g, barcodeBox, barcode!, FSmallBold, NavyBrush, TextBrush);
         }
         // Space below the box is 28 on modern reports and 34 on classic ones.
-        return box2.Bottom + (Lab.IsModernReport ? 28 : 34);
+        return infoBox.Bottom + (Lab.IsModernReport ? 28 : 34);
 
         void DrawPairs((string Label, string Value)[] pairs, float x)
         {
@@ -457,7 +456,7 @@ internal abstract class LabDocument : PrintDocument
                 // column after the label, less padding on both sides.
                 float rowY = y + padX + i * rowH;
                 g.DrawString(pairs[i].Label, FSmall, MutedBrush, x, rowY + 2f);
-                RectangleF valueRect = new(x + labelWidth2, rowY, half - labelWidth2 - (padX * 2f), rowH + 1f);
+                RectangleF valueRect = new(x + pairLabelWidth, rowY, half - pairLabelWidth - (padX * 2f), rowH + 1f);
                 using StringFormat format = new() { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
                 // On reports the first value of each column is bold, while bills keep every value
                 // regular. Long values end in an ellipsis instead of wrapping.

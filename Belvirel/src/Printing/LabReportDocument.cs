@@ -192,10 +192,10 @@ internal sealed class LabReportDocument : LabDocument
         {
             var category = group.Key;
             // Compact spacing applies only to full-page reports.
-            var isCompactCbc = !Lab.IsThermalDocument && IsCompactStandardGroup(category, group);
+            var isCompact = !Lab.IsThermalDocument && IsCompactStandardGroup(category, group);
             float topGap = first
-                ? (Lab.IsThermalDocument ? 2f : (isCompactCbc ? 3f : 6f))
-                : (Lab.IsThermalDocument ? 10f : (isCompactCbc ? 10f : 16f));
+                ? (Lab.IsThermalDocument ? 2f : (isCompact ? 3f : 6f))
+                : (Lab.IsThermalDocument ? 10f : (isCompact ? 10f : 16f));
             first = false;
 
             if (TitrationMatrix.IsMatrixCategory(category))
@@ -214,8 +214,8 @@ internal sealed class LabReportDocument : LabDocument
             // the small gap again.
             renderedTitration = false;
 
-            var bandH = Lab.IsThermalDocument ? 16f : (isCompactCbc ? 18f : 24f);
-            var categoryToParamGap = Lab.IsThermalDocument ? 6f : (isCompactCbc ? 11f : 22f);
+            var bandH = Lab.IsThermalDocument ? 16f : (isCompact ? 18f : 24f);
+            var categoryToParamGap = Lab.IsThermalDocument ? 6f : (isCompact ? 11f : 22f);
             // Example: the first non-compact full-page category is 6+24+22 = 52 tall.
             blocks.Add(new Block(
                 (_, _) => topGap + bandH + categoryToParamGap,
@@ -223,7 +223,7 @@ internal sealed class LabReportDocument : LabDocument
                 {
                     var y = r.Top + topGap;
                     g.DrawString(category.ToUpperInvariant(), Lab.IsThermalDocument ? FSmallBold : FHeading,
-                        NavyBrush, r.Left + 5, y + (Lab.IsThermalDocument ? 2 : (isCompactCbc ? 1.5f : 3)));
+                        NavyBrush, r.Left + 5, y + (Lab.IsThermalDocument ? 2 : (isCompact ? 1.5f : 3)));
                 },
                 KeepWithNext: true));
 
@@ -236,14 +236,14 @@ internal sealed class LabReportDocument : LabDocument
                     var sectionTitle = section.Key;
                     var sectionTopGap = firstSection
                         ? 2f
-                        : (Lab.IsThermalDocument ? 6f : (isCompactCbc ? 6f : 14f));
-                    blocks.Add(SectionHeaderBlock(sectionTitle, sectionTopGap, isCompactCbc));
+                        : (Lab.IsThermalDocument ? 6f : (isCompact ? 6f : 14f));
+                    blocks.Add(SectionHeaderBlock(sectionTitle, sectionTopGap, isCompact));
                 }
 
                 // This is cleared even when no header was drawn, so the next real header gets the
                 // full gap.
                 firstSection = false;
-                blocks.AddRange(section.Select(t => TestBlock(t, isCompactCbc)));
+                blocks.AddRange(section.Select(t => TestBlock(t, isCompact)));
             }
         }
 
@@ -686,21 +686,20 @@ internal sealed class LabReportDocument : LabDocument
                 void DrawRoutineParamRow(OrderTest test, float curY, bool alt)
                 {
                     var alert = IsAlertResult(test);
-                    // Despite its name, this holds the result text. A trailing unit is cut off so
+                    // A trailing unit is cut off from the result text so
                     // it is not printed twice: "5.2 mg/dL" with unit "mg/dL" becomes "5.2".
-                    var unit = (test.Result ?? "").Trim();
+                    var resultText = (test.Result ?? "").Trim();
                     if (!string.IsNullOrWhiteSpace(test.Unit)
-                        && unit.EndsWith(test.Unit.Trim(), StringComparison.OrdinalIgnoreCase))
+                        && resultText.EndsWith(test.Unit.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
-                        var baseResult = unit[..^test.Unit.Trim().Length].TrimEnd();
-                        unit = baseResult;
+                        resultText = resultText[..^test.Unit.Trim().Length].TrimEnd();
                     }
 
                     if (!string.IsNullOrWhiteSpace(test.Flag))
                     {
                         // The flag is added after the unit is stripped, so the EndsWith test above
                         // sees only the raw result.
-                        unit = unit + "  " + test.Flag;
+                        resultText = resultText + "  " + test.Flag;
                     }
 
                     var resultFont = alert ? FBold : FBody;
@@ -710,7 +709,7 @@ internal sealed class LabReportDocument : LabDocument
 
                     g.DrawString(test.Name, FBody, TextBrush,
                         Cell(r, curY, cellH, 0, NameTo), fmt);
-                    g.DrawString(unit, resultFont, resultBrush,
+                    g.DrawString(resultText, resultFont, resultBrush,
                         Cell(r, curY, cellH, NameTo, ResultTo), fmt);
 
                     if (!string.IsNullOrWhiteSpace(test.Unit))

@@ -117,8 +117,8 @@ internal sealed class RevenueReportDocument : LabDocument
     private Block CategorySummaryBlock()
     {
         var categories = _data.CategoryItems;
-        const float qW = 95f; // pie square size
-        float pieHeight = qW;
+        const float pieSquareSize = 95f;
+        float pieHeight = pieSquareSize;
         float rowsHeight = 28f + categories.Count * 17f + 10f;
         // The height is the larger of the row list and the 95 pie square. Five categories give 28
         // + 85 + 10 = 123, which beats 95.

@@ -66,7 +66,7 @@ internal static class SamplePrintData
         };
 
         // Every call builds new objects, with timestamps taken from the clock at that moment.
-        var detail = new OrderDetail
+        return new OrderDetail
         {
             Summary = summary,
             Patient = patient,
@@ -74,7 +74,6 @@ internal static class SamplePrintData
             Tests = tests,
             Payments = new List<Payment> { new() { Amount = 850m, Method = "Cash", PaidAt = DateTime.Now, Note = "Sample" } },
         };
-        return detail;
     }
 
     /// <summary>
