@@ -140,8 +140,8 @@ internal sealed class CreateAdminDialog : DialogBase
     /// <summary>
     /// The cap of 4 matches the "exactly 4 digits" rule stated in the intro text.
     /// </summary>
-    private readonly TextBox _password = new() { UseSystemPasswordChar = true, MaxLength = 4 };
-    private readonly TextBox _confirm = new() { UseSystemPasswordChar = true, MaxLength = 4 };
+    private readonly TextBox _password = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
+    private readonly TextBox _confirm = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
 
     public CreateAdminDialog(Store store) : base("CyneDex - Create Administrator", 480, 340, false)
     {

@@ -434,15 +434,15 @@ internal static class AppThemes
             // Missing or invalid values fall back in a chain: NavButton uses the darkened Nav,
             // StatusBar uses NavButton, and Primary uses StatusBar. These lines must stay in this
             // order because each fallback uses the value computed before it.
-            var dark = HospitalTeal();
+            var fallback = HospitalTeal();
             var menuText = AppThemePalette.FromHex(MenuText, Color.White);
-            var accent = AppThemePalette.FromHex(Accent, dark.Accent);
-            var nav = AppThemePalette.FromHex(Nav, dark.Nav);
+            var accent = AppThemePalette.FromHex(Accent, fallback.Accent);
+            var nav = AppThemePalette.FromHex(Nav, fallback.Nav);
             var navBtn = AppThemePalette.FromHex(NavButton, AppThemes.Darken(nav));
             var status = AppThemePalette.FromHex(StatusBar, navBtn);
             var primary = AppThemePalette.FromHex(Primary, status);
 
-            var palette = new AppThemePalette
+            return new AppThemePalette
             {
                 Id = CustomId,
                 Name = "Custom",
@@ -455,15 +455,15 @@ internal static class AppThemes
                 NavShortcut = menuText,
                 NavMutedText = menuText,
                 StatusBar = status,
-                Page = AppThemePalette.FromHex(Page, dark.Page),
-                Card = dark.Card,
-                Border = dark.Border,
-                GridLine = dark.GridLine,
-                RowAlt = dark.RowAlt,
-                RowSelected = dark.RowSelected,
-                Hover = dark.Hover,
-                Text = dark.Text,
-                Muted = dark.Muted,
+                Page = AppThemePalette.FromHex(Page, fallback.Page),
+                Card = fallback.Card,
+                Border = fallback.Border,
+                GridLine = fallback.GridLine,
+                RowAlt = fallback.RowAlt,
+                RowSelected = fallback.RowSelected,
+                Hover = fallback.Hover,
+                Text = fallback.Text,
+                Muted = fallback.Muted,
                 Accent = accent,
                 AccentText = AppThemePalette.FromHex(AccentText, Color.White),
                 AccentHover = AppThemes.Soften(accent),
@@ -476,7 +476,6 @@ internal static class AppThemes
                 PrimaryHover = AppThemes.Soften(primary),
                 PrimaryPressed = AppThemes.Darken(primary),
             };
-            return palette;
         }
     }
 }

@@ -40,8 +40,8 @@ internal sealed class BrandMark : Control
             drop.AddArc(cx - r, cy - r, r * 2, r * 2, -30, 240);
             drop.AddLine(cx - r * 0.87f, cy - r * 0.5f, cx, tile.Y + 5f);
             drop.CloseFigure();
-            using var white = new SolidBrush(p.AccentText);
-            g.FillPath(white, drop);
+            using var accentTextBrush = new SolidBrush(p.AccentText);
+            g.FillPath(accentTextBrush, drop);
         }
 
         TextRenderer.DrawText(g, Brand.Name, _nameFont, new Rectangle(tile.Right + 8, 0, Math.Max(0, Width - tile.Right - 8), Height),

@@ -58,7 +58,7 @@ internal sealed class TestDialog : DialogBase
     /// A null limit shows as an empty box, and Read turns an empty box back into null, so an open
     /// end survives an edit unchanged.
     /// </summary>
-    internal static string Show(decimal? value) => value is null ? "" : Ranges.Num(value.Value);
+    internal static string LimitText(decimal? value) => value is null ? "" : Ranges.Num(value.Value);
 
     // Empty means open, anything else has to be a plain number.
     internal static bool Read(TextBox box, out decimal? value)
@@ -125,10 +125,10 @@ internal sealed class TestDialog : DialogBase
         _lowFemale = new TextBox { Width = 90, MaxLength = 15, Margin = new Padding(0) };
         _highFemale = new TextBox { Width = 90, MaxLength = 15, Margin = new Padding(0) };
         grid.AddRow("Female Reference Range", RangeRow(_lowFemale, _highFemale));
-        _low.Text = Show(test?.RefLow);
-        _high.Text = Show(test?.RefHigh);
-        _lowFemale.Text = Show(test?.RefLowFemale);
-        _highFemale.Text = Show(test?.RefHighFemale);
+        _low.Text = LimitText(test?.RefLow);
+        _high.Text = LimitText(test?.RefHigh);
+        _lowFemale.Text = LimitText(test?.RefLowFemale);
+        _highFemale.Text = LimitText(test?.RefHighFemale);
         _method = grid.Text("Method", test?.Method ?? "", 100);
 
         _refText = grid.Multi("Reference Text", test?.RefText ?? "", 900, "Typed as written on the report. Leave empty for a general test.", 46, Theme.Muted);
@@ -322,8 +322,7 @@ internal sealed class PanelParametersDialog : DialogBase
 
         // The catalog reloads when the dialog returns OK, so any edit, move or delete closes it
         // with OK, however it is closed.
-        Button close = AddButton("Close", Kind.Secondary, () => Close());
-        CancelButton = close;
+        CancelButton = AddButton("Close", Kind.Secondary, () => Close());
         FormClosing += (_, _) => DialogResult = _changed ? DialogResult.OK : DialogResult.Cancel;
 
         ReloadGrid();
@@ -401,8 +400,8 @@ internal sealed class ParameterEditDialog : DialogBase
             selected: i => i.Key == ResultTypes.Normalize(Parameter.ResultType));
         _unit = grid.Text("Units", Parameter.Unit, 30);
         grid.AddRow("Reference Range", TestDialog.RangeRow(_low = TestDialog.RangeBox(), _high = TestDialog.RangeBox()));
-        _low.Text = TestDialog.Show(Parameter.RefLow);
-        _high.Text = TestDialog.Show(Parameter.RefHigh);
+        _low.Text = TestDialog.LimitText(Parameter.RefLow);
+        _high.Text = TestDialog.LimitText(Parameter.RefHigh);
         _refText = grid.Multi("Reference Text", Parameter.RefText, 900, "Typed as written on the report. It is shown instead of the range.", 46, Theme.Muted);
         _defaultResult = grid.Text("Default / Prefilled Result", Parameter.DefaultResult, 900,
             "Written on a result sheet for the analyst to read or edit. Leave empty for no text.", Theme.Muted);

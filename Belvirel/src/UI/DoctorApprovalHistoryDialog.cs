@@ -34,8 +34,7 @@ internal sealed class DoctorApprovalHistoryDialog : DialogBase
             h.Notes
         });
 
-        var label = Ui.BarLabel($"{history.Count} approval history record(s) logged.");
-        var bar = Ui.Bar(label);
+        var bar = Ui.Bar(Ui.BarLabel($"{history.Count} approval history record(s) logged."));
         Ui.Stack(Body, bar, _grid);
         // Close is the only button.
         AddCancel("Close");

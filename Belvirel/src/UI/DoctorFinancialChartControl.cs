@@ -130,7 +130,7 @@ internal sealed class DoctorFinancialChartControl : Control
         {
             var d = _daily[i];
             float barHeight = (float)(d.Amount / maxVal * graphRect.Height);
-            float x = (float)(graphRect.X + i * barStep + (barStep - barWidth) / 2f);
+            float x = graphRect.X + i * barStep + (barStep - barWidth) / 2f;
             float y = graphRect.Bottom - barHeight;
             g.FillRectangle(barBrush, x, y, barWidth, barHeight);
 
@@ -171,7 +171,7 @@ internal sealed class DoctorFinancialChartControl : Control
         for (int i = 0; i < topCategories.Count; i++)
         {
             var cat = topCategories[i];
-            using var bar = new SolidBrush(Palette[i % Palette.Length]);
+            using var barBrush = new SolidBrush(Palette[i % Palette.Length]);
             var pct = cat.Amount / total;
             var lbl = $"{cat.CategoryName} ({pct:P0})";
             var lblSize = g.MeasureString(lbl, fontLabel);
@@ -182,7 +182,7 @@ internal sealed class DoctorFinancialChartControl : Control
             int maxBarW = bounds.Width - 220;
             // Every category gets at least 4 px, so tiny shares stay visible.
             float w = Math.Max(4f, (float)(pct * maxBarW));
-            g.FillRectangle(bar, barX, y0 + 2, w, rowH - 4);
+            g.FillRectangle(barBrush, barX, y0 + 2, w, rowH - 4);
             g.DrawString($"Rs. {cat.Amount:N0}", fontLabel, textBrush, barX + w + 8, y0);
             y0 += rowH + 6;
 

@@ -175,10 +175,10 @@ internal sealed class DoctorFinancialView : UserControl
                     Reload();
                     // The dialog may return OK without a saved settlement. In that case no voucher
                     // is offered.
-                    DoctorSettlement? savedDoc = dlg.SavedSettlement;
-                    if (savedDoc != null && Ui.Confirm(FindForm(), "Settlement disbursed successfully.\n\nPrint the settlement voucher receipt now?"))
+                    DoctorSettlement? savedSettlement = dlg.SavedSettlement;
+                    if (savedSettlement != null && Ui.Confirm(FindForm(), "Settlement disbursed successfully.\n\nPrint the settlement voucher receipt now?"))
                     {
-                        PrintSettlementVoucher(savedDoc);
+                        PrintSettlementVoucher(savedSettlement);
                     }
                 }
             }
@@ -224,8 +224,7 @@ internal sealed class DoctorFinancialView : UserControl
     private void RefreshDashboard()
     {
         List<DoctorBalanceOverview> all = _store.ListDoctorBalances();
-        DocItem? selItem = _dashDoctorFilter.SelectedItem as DocItem;
-        long selectedDocId = selItem?.Id ?? 0;
+        long selectedDocId = (_dashDoctorFilter.SelectedItem as DocItem)?.Id ?? 0;
         // All balances are fetched and filtered in memory. A doctor id with no balance row gives
         // empty cards of Rs. 0.00.
         List<DoctorBalanceOverview> rows = selectedDocId > 0 ? all.Where(b => b.DoctorId == selectedDocId).ToList() : all;
@@ -579,8 +578,8 @@ internal sealed class DoctorFinancialView : UserControl
                 // A settlement changes balances and ledger totals on other tabs too, so a full
                 // Reload is used rather than RefreshSettlements alone.
                 Reload();
-                DoctorSettlement? savedDoc = dlg.SavedSettlement;
-                if (savedDoc != null && Ui.Confirm(FindForm(), "Print disbursement voucher now?")) PrintSettlementVoucher(savedDoc);
+                DoctorSettlement? savedSettlement = dlg.SavedSettlement;
+                if (savedSettlement != null && Ui.Confirm(FindForm(), "Print disbursement voucher now?")) PrintSettlementVoucher(savedSettlement);
             }
         });
         // The button is hidden without settle permission. Print Voucher and Allocations on

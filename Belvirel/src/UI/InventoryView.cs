@@ -160,8 +160,8 @@ internal sealed class InventoryView : ViewBase
         var tab = new TabPage("Lots / Expiry");
         if (Store.Can("inventory.edit"))
         {
-            var tb = Ui.Bar(Ui.Btn("Save Changes", Kind.Primary, () => SaveInventorySection("Lots / Expiry")));
-            Ui.Stack(tab, tb, _lots);
+            var toolbar = Ui.Bar(Ui.Btn("Save Changes", Kind.Primary, () => SaveInventorySection("Lots / Expiry")));
+            Ui.Stack(tab, toolbar, _lots);
         }
         else
         {
@@ -184,8 +184,8 @@ internal sealed class InventoryView : ViewBase
         var tab = new TabPage("Alerts");
         if (Store.Can("inventory.edit"))
         {
-            var tb = Ui.Bar(Ui.Btn("Save Changes", Kind.Primary, () => SaveInventorySection("Alerts")));
-            Ui.Stack(tab, tb, _alerts);
+            var toolbar = Ui.Bar(Ui.Btn("Save Changes", Kind.Primary, () => SaveInventorySection("Alerts")));
+            Ui.Stack(tab, toolbar, _alerts);
         }
         else
         {
@@ -210,8 +210,8 @@ internal sealed class InventoryView : ViewBase
         var tab = new TabPage("Movements");
         if (Store.Can("inventory.edit"))
         {
-            var tb = Ui.Bar(Ui.Btn("Save Changes", Kind.Primary, () => SaveInventorySection("Movements")));
-            Ui.Stack(tab, tb, _movements);
+            var toolbar = Ui.Bar(Ui.Btn("Save Changes", Kind.Primary, () => SaveInventorySection("Movements")));
+            Ui.Stack(tab, toolbar, _movements);
         }
         else
         {

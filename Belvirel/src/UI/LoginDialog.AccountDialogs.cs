@@ -57,8 +57,8 @@ internal sealed partial class UserDialog
         var roleId = existing?.RoleId ?? RoleId.Technician;
         _role.SelectedItem = new RoleItem(roleId, RoleId.NameOf(roleId));
         _active = new CheckBox { Text = "Active (may sign in)", Checked = existing?.Active ?? true, AutoSize = true };
-        _password = new TextBox { UseSystemPasswordChar = true, MaxLength = 4 };
-        _confirm = new TextBox { UseSystemPasswordChar = true, MaxLength = 4 };
+        _password = new TextBox { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
+        _confirm = new TextBox { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
 
         var blurb = new Label { AutoSize = true, MaximumSize = new Size(300, 0), UseMnemonic = false, ForeColor = Theme.Muted, Font = Theme.Small };
         void ShowBlurb() => blurb.Text = RoleId.All.FirstOrDefault(r => r.Id == (_role.SelectedItem as RoleItem)?.Id).Blurb ?? "";

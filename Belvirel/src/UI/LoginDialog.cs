@@ -391,8 +391,8 @@ internal sealed class ResetPasswordDialog : DialogBase
     /// New passwords in these dialogs are limited to 4 characters, while the login field accepts up
     /// to 128.
     /// </summary>
-    private readonly TextBox _password = new() { UseSystemPasswordChar = true, MaxLength = 4 };
-    private readonly TextBox _confirm = new() { UseSystemPasswordChar = true, MaxLength = 4 };
+    private readonly TextBox _password = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
+    private readonly TextBox _confirm = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
     public string Username => _username.Text.Trim();
 
     public ResetPasswordDialog(Store store) : base("Reset Password", 440, 240, false)
@@ -425,9 +425,9 @@ internal sealed partial class ChangePasswordDialog : DialogBase
 {
     private readonly Store _store;
     private readonly bool _force;
-    private readonly TextBox _current = new() { UseSystemPasswordChar = true, MaxLength = 4 };
-    private readonly TextBox _password = new() { UseSystemPasswordChar = true, MaxLength = 4 };
-    private readonly TextBox _confirm = new() { UseSystemPasswordChar = true, MaxLength = 4 };
+    private readonly TextBox _current = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
+    private readonly TextBox _password = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
+    private readonly TextBox _confirm = new() { UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
 
     private void Save()
     {
@@ -506,8 +506,8 @@ internal sealed class PasswordResetBox : DialogBase
 
     public PasswordResetBox() : base("Reset Password", 400, 180, false)
     {
-        _password = new TextBox { Width = 260, UseSystemPasswordChar = true, MaxLength = 4 };
-        _confirm = new TextBox { Width = 260, UseSystemPasswordChar = true, MaxLength = 4 };
+        _password = new TextBox { Width = 260, UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
+        _confirm = new TextBox { Width = 260, UseSystemPasswordChar = true, MaxLength = Store.MaxPasswordLength };
         var form = new FormGrid(120);
         form.Add("New password", _password, false);
         form.Add("Confirm", _confirm, false);
