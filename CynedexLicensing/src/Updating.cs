@@ -116,8 +116,7 @@ public static class UpdatePackage
     public static void WriteIntegrityFile(string directory, SignedUpdate update)
     {
         string path = Path.Combine(directory, IntegrityFileName);
-        WireUpdate wire = ToWire(update);
-        File.WriteAllText(path, JsonSerializer.Serialize(wire, Json), Encoding.UTF8);
+        File.WriteAllText(path, JsonSerializer.Serialize(ToWire(update), Json), Encoding.UTF8);
     }
 
     /// <summary>
@@ -239,10 +238,10 @@ public static class UpdatePackage
                 throw new InvalidDataException("The package signature could not be verified after writing.");
             }
             // This checks the signature again, then every payload entry's size and hash.
-            string? bad = ValidatePackageContents(partial, reread, expectedPublic);
-            if (bad != null)
+            string? contentError = ValidatePackageContents(partial, reread, expectedPublic);
+            if (contentError != null)
             {
-                throw new InvalidDataException(bad);
+                throw new InvalidDataException(contentError);
             }
 
             // An existing package is replaced only after every check has passed.
@@ -317,18 +316,18 @@ public static class UpdatePackage
             // Only files named in the claims are checked; other zip entries are not examined.
             foreach (UpdateFileEntry entry in update.Claims.Files)
             {
-                ZipArchiveEntry? z = FindPayloadEntry(zip, entry.Path);
-                if (z == null)
+                ZipArchiveEntry? zipEntry = FindPayloadEntry(zip, entry.Path);
+                if (zipEntry == null)
                 {
                     return "The update package is missing file: " + entry.Path;
                 }
                 // Length is the uncompressed size; comparing it first avoids hashing an entry of
                 // the wrong size.
-                if (z.Length != entry.Bytes)
+                if (zipEntry.Length != entry.Bytes)
                 {
                     return "The update package file size does not match for: " + entry.Path;
                 }
-                using Stream stream = z.Open();
+                using Stream stream = zipEntry.Open();
                 string got = Sha256(stream);
                 if (!string.Equals(got, entry.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
@@ -429,8 +428,7 @@ public static class UpdatePackage
     {
         // Hashes from the stream's current position to its end. The result is 64 upper-case hex
         // characters.
-        byte[] hash = SHA256.HashData(stream);
-        return Convert.ToHexString(hash);
+        return Convert.ToHexString(SHA256.HashData(stream));
     }
 
     /// <summary>

@@ -24,10 +24,10 @@ internal static class BackupRotation
     {
         // Uses the ISO week-year, not the calendar year. For example, 2024-12-30 gives
         // CyneDex-weekly-2025W01.apmdxbak rather than a second 2024 name.
-        var iso = ISOWeek.GetWeekOfYear(localDate);
+        var isoWeek = ISOWeek.GetWeekOfYear(localDate);
         var isoYear = ISOWeek.GetYear(localDate);
         return WeeklyPrefix + isoYear.ToString("0000", CultureInfo.InvariantCulture) + "W" +
-            iso.ToString("00", CultureInfo.InvariantCulture) + ".apmdxbak";
+            isoWeek.ToString("00", CultureInfo.InvariantCulture) + ".apmdxbak";
     }
 
     public static IReadOnlyList<string> ListSlotFiles(string directory, BackupSlot slot)

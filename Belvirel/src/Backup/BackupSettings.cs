@@ -24,8 +24,8 @@ internal sealed class BackupSettings
     /// Same numbers as DefaultKeepDaily and DefaultKeepWeekly. Load always overwrites both with a
     /// stored or default value.
     /// </summary>
-    public int KeepDaily { get; set; } = 7;
-    public int KeepWeekly { get; set; } = 4;
+    public int KeepDaily { get; set; } = DefaultKeepDaily;
+    public int KeepWeekly { get; set; } = DefaultKeepWeekly;
 
     /// <summary>
     /// These three come from backup/state.json, not the settings table. The times are local clock

@@ -138,7 +138,7 @@ public sealed class Db
             command.CommandText = "PRAGMA user_version";
             var version = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
             // Only schema versions 1 to 17 are accepted; 0 means the file was never initialised.
-            if (version is < 1 or > 17) return false;
+            if (version is < 1 or > Schema.Version) return false;
 
             command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table'"
                                   + " AND name IN ('settings', 'patients', 'orders', 'order_tests')";

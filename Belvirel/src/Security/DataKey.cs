@@ -1,3 +1,4 @@
+using Belvirel.Data;
 using System.Security.Cryptography;
 
 namespace Belvirel.Security;
@@ -13,7 +14,7 @@ internal sealed class DataKey(string id, byte[] bytes)
     public byte[] Bytes { get; } = bytes;
 
     /// <summary>A new random key with a new random id.</summary>
-    public static DataKey Generate() => new(Convert.ToHexString(Crypto.Random(8)), Crypto.Random(32));
+    public static DataKey Generate() => new(Convert.ToHexString(Crypto.Random(8)), Crypto.Random(Db.KeyBytes));
 
     /// <summary>Whether <paramref name="other"/> is the same key, compared in constant time.</summary>
     public bool Matches(DataKey other) => Id == other.Id && CryptographicOperations.FixedTimeEquals(Bytes, other.Bytes);

@@ -150,9 +150,9 @@ internal sealed class DataProtection
 
         // Only versions 1 to 16 get a backup; for example version 12 gives a file starting
         // before-migrate-v12-to-v17-.
-        if (version >= 17 || version == 0) return null;
+        if (version >= Schema.Version || version == 0) return null;
 
-        string file = Path.Combine(SafetyDirectory, $"before-migrate-v{version}-to-v17-{DateTime.Now:yyyyMMdd-HHmmss}.apmdxbak");
+        string file = Path.Combine(SafetyDirectory, $"before-migrate-v{version}-to-v{Schema.Version}-{DateTime.Now:yyyyMMdd-HHmmss}.apmdxbak");
         Directory.CreateDirectory(SafetyDirectory);
         // BackupTo throws when the recovery record is missing or belongs to another key, so this
         // can throw too.
@@ -387,38 +387,38 @@ internal sealed class DataProtection
                 (BackupManifest manifest, RecoveryRecord record) = BackupFile.Read(source);
                 BackupFile.ExtractDatabase(source, manifest, staged);
 
-                DataKey staging;
+                DataKey stagedKey;
                 // The current key is tried first, so backups made with it need no Recovery Key.
-                if (_key != null && Db.Opens(staged, _key.Bytes)) staging = _key;
+                if (_key != null && Db.Opens(staged, _key.Bytes)) stagedKey = _key;
                 else if (recoveryKey == null) throw new RecoveryKeyRequiredException(false);
                 else
                 {
                     DataKey? backupKey = record.TryUnwrap(recoveryKey);
                     if (backupKey == null || !Db.Opens(staged, backupKey.Bytes)) throw new RecoveryKeyRequiredException(true);
-                    staging = backupKey;
+                    stagedKey = backupKey;
                 }
 
                 // The manifest is checked only once a key opens the copy, since its MAC is
                 // computed with that key under the manifest's KeyId.
-                if (!Crypto.SameText(manifest.Mac, manifest.ComputeMac(new DataKey(manifest.KeyId, staging.Bytes))))
+                if (!Crypto.SameText(manifest.Mac, manifest.ComputeMac(new DataKey(manifest.KeyId, stagedKey.Bytes))))
                     throw new LabException("That backup's description has been altered, so it cannot be trusted and was not restored.");
-                if (!Db.IsUsable(staged, staging.Bytes)) throw new LabException("That backup was made by a newer version of CyneDex and cannot be restored by this version.");
-                DbSnapshot expected = DbSnapshot.Take(staged, staging.Bytes);
+                if (!Db.IsUsable(staged, stagedKey.Bytes)) throw new LabException("That backup was made by a newer version of CyneDex and cannot be restored by this version.");
+                DbSnapshot expected = DbSnapshot.Take(staged, stagedKey.Bytes);
 
                 // No key in use: the backup's key and record are adopted. Same key: used as is.
                 // Otherwise the copy is re-encrypted to the current key so the vault need not
                 // change.
-                if (_key == null) { key = staging; carriedRecord = record; }
-                else if (ReferenceEquals(staging, _key)) key = _key;
+                if (_key == null) { key = stagedKey; carriedRecord = record; }
+                else if (ReferenceEquals(stagedKey, _key)) key = _key;
                 else
                 {
                     key = _key;
                     string rekeyed = Stage("restore-rekey");
                     try
                     {
-                        Db.CopyEncrypted(staged, staging.Bytes, rekeyed, key.Bytes);
+                        Db.CopyEncrypted(staged, stagedKey.Bytes, rekeyed, key.Bytes);
                         // The re-encrypted copy must no longer open with the backup's key.
-                        VerifyCopy(expected, rekeyed, key, staging.Bytes);
+                        VerifyCopy(expected, rekeyed, key, stagedKey.Bytes);
                         // After this move the TryDelete in finally finds nothing to delete.
                         File.Move(rekeyed, staged, overwrite: true);
                     }
@@ -533,17 +533,17 @@ internal sealed class DataProtection
     /// Puts the original database back when an encryption stopped after setting it aside but before the encrypted copy took its place, then removes the marker.
     private void RecoverInterruptedEncryption()
     {
-        string record = Path.Combine(DataDirectory, PendingEncryptionMarker);
-        if (!File.Exists(record)) return;
+        string marker = Path.Combine(DataDirectory, PendingEncryptionMarker);
+        if (!File.Exists(marker)) return;
 
         // GetFileName keeps the recorded name inside the originals folder whatever the marker
         // contains.
-        string kept = Path.Combine(OriginalsDirectory, Path.GetFileName(File.ReadAllText(record).Trim()));
+        string kept = Path.Combine(OriginalsDirectory, Path.GetFileName(File.ReadAllText(marker).Trim()));
         // Moved back only when the database is missing; if the encrypted copy is already in place,
         // the original stays kept.
         if (!File.Exists(DatabasePath) && File.Exists(kept)) File.Move(kept, DatabasePath);
 
-        File.Delete(record);
+        File.Delete(marker);
     }
 
     /// A leftover journal means an unfinished write; the database is opened once before anything is copied from it.

@@ -1,3 +1,4 @@
+using Belvirel.Data;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -49,7 +50,7 @@ internal sealed class KeyVault(string directory)
             // 16 + 32 = 49 bytes. An empty payload throws IndexOutOfRangeException here, which is
             // caught.
             var length = inner[0];
-            if (inner.Length != 1 + length + 32) return null;
+            if (inner.Length != 1 + length + Db.KeyBytes) return null;
 
             return new DataKey(Encoding.ASCII.GetString(inner, 1, length), inner[(1 + length)..]);
         }

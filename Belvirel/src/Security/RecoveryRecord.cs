@@ -1,3 +1,4 @@
+using Belvirel.Data;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -87,7 +88,7 @@ internal sealed record RecoveryRecord
             kek = Crypto.Argon2id(secret, Convert.FromBase64String(Salt), cost);
             var key = Crypto.Open(kek, Convert.FromBase64String(WrappedKey), Associated(KeyId));
             // Any length other than 32 bytes is refused, matching the keys DataKey.Generate makes.
-            return key.Length == 32 ? new DataKey(KeyId, key) : null;
+            return key.Length == Db.KeyBytes ? new DataKey(KeyId, key) : null;
         }
         catch (Exception e) when (e is CryptographicException or FormatException)
         {
