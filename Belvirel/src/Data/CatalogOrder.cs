@@ -99,9 +99,9 @@ internal static class CatalogOrder
     /// </summary>
     public static int DilutionRank(string code)
     {
-        var suffix = code.LastIndexOf('-');
-        if (suffix < 0 || suffix == code.Length - 1) return 0;
-        return int.TryParse(code[(suffix + 1)..], out var n) ? n : 0;
+        var lastHyphen = code.LastIndexOf('-');
+        if (lastHyphen < 0 || lastHyphen == code.Length - 1) return 0;
+        return int.TryParse(code[(lastHyphen + 1)..], out var n) ? n : 0;
     }
 
     /// <summary>

@@ -86,7 +86,7 @@ public static class CurrencyService
         // returns the value unchanged.
         if (precision <= 0) return minorUnits;
         var multiplier = GetMultiplier(precision);
-        return (decimal)minorUnits / multiplier;
+        return minorUnits / multiplier;
     }
 
     /// <summary>

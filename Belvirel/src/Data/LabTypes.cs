@@ -58,7 +58,7 @@ public sealed class Package
     public long Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
-    public long CategoryId { get; set; } = 1;
+    public long CategoryId { get; set; } = Store.InternalCategoryId;
     public string CategoryName { get; set; } = "";
     public decimal Price { get; set; }
     public string Specimen { get; set; } = "";

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.Linq;
 
@@ -769,10 +768,9 @@ internal static class Schema
     {
         foreach (var (roleId, _, _) in RoleId.All)
         {
-            // The reader is cast so the single column can be read by ordinal.
             var have = s.Query(
                 "SELECT permission FROM role_permissions WHERE role_id = $r",
-                r => ((DbDataReader)r).GetString(0),
+                r => r.GetString(0),
                 ("$r", roleId)).ToHashSet();
             foreach (var perm in Perm.ForRole(roleId))
             {

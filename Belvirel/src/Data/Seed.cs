@@ -244,7 +244,7 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
     /// <summary>
     /// Runs in two modes. With a session it writes the catalog. With a null session it writes
     /// nothing and only fills the price dictionaries: Cat returns 0, T and P record the sample
-    /// price and return, and EIdx skips every statement. The price callers rely on this, so every T
+    /// price and return, and ExecUnlessDryRun skips every statement. The price callers rely on this, so every T
     /// and P call must record its price before the session check.
     /// </summary>
     private static void SeedCatalogCore(
@@ -254,7 +254,7 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
     {
         // Executes only when a session is present, so each catalog fix-up below is skipped during
         // the price-only dry run.
-        void EIdx(string sql, params (string, object?)[] args)
+        void ExecUnlessDryRun(string sql, params (string, object?)[] args)
         {
             if (s != null)
                 s.Exec(sql, args);
@@ -367,7 +367,7 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         {
             // Unlike EnsureNormalDefaults, this overwrites result_type, default_result and
             // result_options on every catalog run, even where the lab edited them.
-            EIdx("UPDATE tests SET result_type = $t, default_result = $d, result_options = $o\nWHERE code = $c", ("$t", type), ("$d", dflt), ("$o", opts),
+            ExecUnlessDryRun("UPDATE tests SET result_type = $t, default_result = $d, result_options = $o\nWHERE code = $c", ("$t", type), ("$d", dflt), ("$o", opts),
                 ("$c", code));
         }
 
@@ -475,19 +475,19 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         T("T-TYPH-IGG", "Typhidot IgG", "Serology & Immunology", "ICT", "", null, null, 250, text: "Negative", section: "Typhidot (Salmonella Typhi)", refresh: true);
         // Only the two exact codes are deactivated. The T-DENGUE-* and T-TYPH-* rows seeded above
         // are not matched by this IN list.
-        EIdx("UPDATE tests SET active = 0\nWHERE code IN ('T-DENGUE','T-TYPH')");
+        ExecUnlessDryRun("UPDATE tests SET active = 0\nWHERE code IN ('T-DENGUE','T-TYPH')");
         T("T-VDRL", "VDRL / RPR", "Serology & Immunology", "Flocculation", "", null, null, 250, text: "Non Reactive", section: "Syphilis Screening", refresh: true);
         T("T-HCG", "Urine Pregnancy Test (β-hCG)", "Serology & Immunology", "ICT", "", null, null, 150, text: "Negative", section: "Pregnancy Test", refresh: true);
         // These backfills fill only sections that are NULL or empty, so a section set by the lab
         // is kept. The order_tests lines apply the same rule to rows already on orders.
-        EIdx("UPDATE tests SET section = 'Dengue Profile' WHERE code LIKE 'T-DENGUE%' AND (section IS NULL OR section = '')");
-        EIdx("UPDATE tests SET section = 'Typhidot (Salmonella Typhi)' WHERE code LIKE 'T-TYPH%' AND (section IS NULL OR section = '')");
-        EIdx("UPDATE tests SET section = 'Malaria Parasite' WHERE code = 'T-MP' AND (section IS NULL OR section = '')");
-        EIdx("UPDATE tests SET section = 'Viral Markers' WHERE code IN ('T-HBSAG','T-HCV','T-HIV') AND (section IS NULL OR section = '')");
-        EIdx("UPDATE order_tests SET section = 'Dengue Profile' WHERE code LIKE 'T-DENGUE%' AND (section IS NULL OR section = '')");
-        EIdx("UPDATE order_tests SET section = 'Typhidot (Salmonella Typhi)' WHERE code LIKE 'T-TYPH%' AND (section IS NULL OR section = '')");
-        EIdx("UPDATE order_tests SET section = 'Malaria Parasite' WHERE code = 'T-MP' AND (section IS NULL OR section = '')");
-        EIdx("UPDATE order_tests SET section = 'Viral Markers' WHERE code IN ('T-HBSAG','T-HCV','T-HIV') AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE tests SET section = 'Dengue Profile' WHERE code LIKE 'T-DENGUE%' AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE tests SET section = 'Typhidot (Salmonella Typhi)' WHERE code LIKE 'T-TYPH%' AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE tests SET section = 'Malaria Parasite' WHERE code = 'T-MP' AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE tests SET section = 'Viral Markers' WHERE code IN ('T-HBSAG','T-HCV','T-HIV') AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE order_tests SET section = 'Dengue Profile' WHERE code LIKE 'T-DENGUE%' AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE order_tests SET section = 'Typhidot (Salmonella Typhi)' WHERE code LIKE 'T-TYPH%' AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE order_tests SET section = 'Malaria Parasite' WHERE code = 'T-MP' AND (section IS NULL OR section = '')");
+        ExecUnlessDryRun("UPDATE order_tests SET section = 'Viral Markers' WHERE code IN ('T-HBSAG','T-HCV','T-HIV') AND (section IS NULL OR section = '')");
 
         // Codes use three-digit padding, so 20 gives W-TO-020 and 640 gives W-TO-640. Each
         // Serology call makes six rows, and each serology package lists twelve codes.
@@ -507,8 +507,8 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         Serology("Brucella Test", "B-BM", "BM", 20);
         // Only the exact codes listed here are deactivated, so dilution rows such as W-TO-020 are
         // not matched. The next statement then sets every -640 row active.
-        EIdx("UPDATE tests SET active = 0\nWHERE code IN ('T-WIDAL','W-TO','W-TH','W-AH','W-BH','B-BA','B-BM')");
-        EIdx("UPDATE tests SET active = 1 WHERE code LIKE 'W-%-640' OR code LIKE 'B-%-640'");
+        ExecUnlessDryRun("UPDATE tests SET active = 0\nWHERE code IN ('T-WIDAL','W-TO','W-TH','W-AH','W-BH','B-BA','B-BM')");
+        ExecUnlessDryRun("UPDATE tests SET active = 1 WHERE code LIKE 'W-%-640' OR code LIKE 'B-%-640'");
 
         T("T-VITD", "Vitamin D (25-OH)", "Vitamins & Iron Studies", "CLIA", "ng/mL", 30, 100, 1800);
         T("T-B12", "Vitamin B12", "Vitamins & Iron Studies", "CLIA", "pg/mL", 200, 900, 1500);
@@ -518,10 +518,10 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
 
         // Renames the category row and the category text stored on existing orders. This must run
         // before the U- tests below look up "Physical Examination".
-        EIdx("UPDATE categories SET name = $n WHERE name = $old COLLATE NOCASE", ("$n", "Physical Examination"), ("$old", "Macroscopic Examination"));
+        ExecUnlessDryRun("UPDATE categories SET name = $n WHERE name = $old COLLATE NOCASE", ("$n", "Physical Examination"), ("$old", "Macroscopic Examination"));
         if (categories.Remove("Macroscopic Examination", out var renamedCategoryId))
             categories["Physical Examination"] = renamedCategoryId;
-        EIdx("UPDATE order_tests SET category = $n WHERE category = $old COLLATE NOCASE", ("$n", "Physical Examination"), ("$old", "Macroscopic Examination"));
+        ExecUnlessDryRun("UPDATE order_tests SET category = $n WHERE category = $old COLLATE NOCASE", ("$n", "Physical Examination"), ("$old", "Macroscopic Examination"));
 
         T("U-COLOR", "Color", "Physical Examination", "", "", null, null, 7, null, null, "Pale yellow to yellow", refresh: true);
         T("U-APP", "Appearance", "Physical Examination", "", "", null, null, 7, null, null, "Clear", refresh: true);
@@ -547,9 +547,9 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         T("U-MISC", "Misc", "Microscopic Examination", "", "", null, null, 7, null, null, "Nil", refresh: true);
         T("U-MUC", "Mucous", "Microscopic Examination", "", "/HPF", null, null, 7, null, null, "Occasional /HPF", refresh: true);
 
-        EIdx("UPDATE tests SET method = '' WHERE code LIKE 'U-%'");
-        EIdx("UPDATE tests SET name = 'Pus Cells' WHERE code = 'U-WBC'");
-        EIdx("UPDATE order_tests SET name = 'Pus Cells' WHERE code = 'U-WBC'");
+        ExecUnlessDryRun("UPDATE tests SET method = '' WHERE code LIKE 'U-%'");
+        ExecUnlessDryRun("UPDATE tests SET name = 'Pus Cells' WHERE code = 'U-WBC'");
+        ExecUnlessDryRun("UPDATE order_tests SET name = 'Pus Cells' WHERE code = 'U-WBC'");
 
         const string stoolPhy = "Physical Examination"; const string stoolMic = "Microscopic Examination";
         // The trailing arguments here are positional: lowF and highF are null, then ref_text,
@@ -564,7 +564,7 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         T("S-VEG", "Vegetable Cells / Fibres", "Stool Routine Examination", "", "", null, null, 25, null, null, "Present", stoolMic, true);
         T("S-FAT", "Fat Globules", "Stool Routine Examination", "", "", null, null, 25, null, null, "Absent", stoolMic, true);
         T("S-YEAST", "Yeast Cells", "Stool Routine Examination", "", "", null, null, 25, null, null, "Nil", stoolMic, true);
-        EIdx("UPDATE tests SET method = '' WHERE code LIKE 'S-%'");
+        ExecUnlessDryRun("UPDATE tests SET method = '' WHERE code LIKE 'S-%'");
 
         const string semPhy = "Physical Examination"; const string semMic = "Microscopic Examination"; const string semRem = "Remarks";
         T("SE-ABS", "Abstinence Period", "Semen Analysis", "", "days", 2, 7, 25, null, null, "", semPhy, true);
@@ -581,14 +581,14 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, '', 0, 1, $so,
         T("SE-WBC", "Round Cells / WBC", "Semen Analysis", "", "million/mL", null, 1.0, 25, null, null, "< 1.0", semMic, true);
         T("SE-AGGL", "Agglutination", "Semen Analysis", "", "", null, null, 25, null, null, "Absent", semMic, true);
         T("SE-REM", "Remarks", "Semen Analysis", "", "", null, null, 25, null, null, "", semRem, true);
-        EIdx("UPDATE tests SET method = '' WHERE code LIKE 'SE-%'");
-        EIdx("UPDATE tests SET section = 'Remarks' WHERE code = 'SE-REM'");
-        EIdx("UPDATE order_tests SET section = 'Remarks' WHERE code = 'SE-REM'");
+        ExecUnlessDryRun("UPDATE tests SET method = '' WHERE code LIKE 'SE-%'");
+        ExecUnlessDryRun("UPDATE tests SET section = 'Remarks' WHERE code = 'SE-REM'");
+        ExecUnlessDryRun("UPDATE order_tests SET section = 'Remarks' WHERE code = 'SE-REM'");
 
         // Copies the current section, name, unit and category from tests into existing order rows
         // for these codes. COALESCE keeps the order's own value when its test_id no longer matches
         // a test. This must run after the T calls above so it picks up their refreshed values.
-        EIdx(@"UPDATE order_tests
+        ExecUnlessDryRun(@"UPDATE order_tests
 SET section = COALESCE((SELECT section FROM tests WHERE tests.id = order_tests.test_id), section),
     name = COALESCE((SELECT name FROM tests WHERE tests.id = order_tests.test_id), name),
     unit = COALESCE((SELECT unit FROM tests WHERE tests.id = order_tests.test_id), unit),
@@ -654,7 +654,7 @@ WHERE code LIKE 'S-%' OR code LIKE 'SE-%' OR code LIKE 'U-%'
 
         // This repeats the category rule for every package in the table, not only those created by
         // P. It therefore also reaches packages such as the single-test CBC.
-        EIdx(@"UPDATE packages
+        ExecUnlessDryRun(@"UPDATE packages
 SET category_id = COALESCE(
     (SELECT t.category_id FROM package_tests pt JOIN tests t ON t.id = pt.test_id WHERE pt.package_id = packages.id LIMIT 1),
     category_id);");
@@ -682,28 +682,28 @@ SET category_id = COALESCE(
         Qual("U-AMO", "text", "Nil");
         Qual("U-MISC", "text", "Nil");
         Qual("U-MUC", "text", "Occasional");
-        foreach (var serologyRow in new[] { "W-TO", "W-TH", "B-BA", "B-BM" })
+        foreach (var antigenPrefix in new[] { "W-TO", "W-TH", "B-BA", "B-BM" })
         {
             // The 1:20 to 1:80 rows default to "+", and 1:160 to 1:640 default to "-". For each of
             // the four antigen prefixes these are the six dilution rows created by Serology.
-            Qual(serologyRow + "-020", "titer", "+");
-            Qual(serologyRow + "-040", "titer", "+");
-            Qual(serologyRow + "-080", "titer", "+");
-            Qual(serologyRow + "-160", "titer", "-");
-            Qual(serologyRow + "-320", "titer", "-");
-            Qual(serologyRow + "-640", "titer", "-");
+            Qual(antigenPrefix + "-020", "titer", "+");
+            Qual(antigenPrefix + "-040", "titer", "+");
+            Qual(antigenPrefix + "-080", "titer", "+");
+            Qual(antigenPrefix + "-160", "titer", "-");
+            Qual(antigenPrefix + "-320", "titer", "-");
+            Qual(antigenPrefix + "-640", "titer", "-");
         }
 
         // Specimens are set after all tests and packages exist, so the LIKE patterns reach rows
         // created earlier in this same run.
-        EIdx("UPDATE tests SET specimen = 'Urine' WHERE code LIKE 'U-%'");
-        EIdx("UPDATE packages SET specimen = 'Urine' WHERE code = 'P-URE'");
-        EIdx("UPDATE tests SET specimen = 'Serum' WHERE code LIKE 'T-DENGUE%' OR code LIKE 'T-TYPH%' OR code LIKE 'W-%' OR code LIKE 'B-%'");
-        EIdx("UPDATE packages SET specimen = 'Serum' WHERE code IN ('P-DENGUE', 'P-DENGUE-AB', 'P-TYPH', 'P-WIDAL', 'P-BRUC')");
+        ExecUnlessDryRun("UPDATE tests SET specimen = 'Urine' WHERE code LIKE 'U-%'");
+        ExecUnlessDryRun("UPDATE packages SET specimen = 'Urine' WHERE code = 'P-URE'");
+        ExecUnlessDryRun("UPDATE tests SET specimen = 'Serum' WHERE code LIKE 'T-DENGUE%' OR code LIKE 'T-TYPH%' OR code LIKE 'W-%' OR code LIKE 'B-%'");
+        ExecUnlessDryRun("UPDATE packages SET specimen = 'Serum' WHERE code IN ('P-DENGUE', 'P-DENGUE-AB', 'P-TYPH', 'P-WIDAL', 'P-BRUC')");
 
         // This only runs with a session; the price-only dry run leaves the stored version
         // unchanged. The invariant culture keeps the stored text as plain digits.
-        EIdx("INSERT OR REPLACE INTO settings(key, value) VALUES('catalog_seed_version', $v)",
+        ExecUnlessDryRun("INSERT OR REPLACE INTO settings(key, value) VALUES('catalog_seed_version', $v)",
             ("$v", CatalogSeedVersion.ToString(CultureInfo.InvariantCulture)));
     }
 

@@ -77,7 +77,7 @@ public sealed partial class Store
             decimal eligForLine = eligPayAlloc[l.Id];
             if (eligForLine <= 0m) continue;
             // Resolve the effective category (and code/name to record) for this accrual slice.
-            var genericCats = new List<(long CatId, string CatName, string Code, string Name, decimal EligibleAmount)>();
+            var categorySlices = new List<(long CatId, string CatName, string Code, string Name, decimal EligibleAmount)>();
             if (l.Kind == "T")
             {
                 var t = s.Query<(long CatId, string CatName, string Code, string Name)>(
@@ -89,7 +89,7 @@ WHERE t.id = $id",
                     ("$id", l.RefId)).FirstOrDefault();
                 // A test with no matching category row adds nothing, so that line accrues nothing.
                 if (t.CatId > 0)
-                    genericCats.Add((t.CatId, t.CatName, t.Code, t.Name, eligForLine));
+                    categorySlices.Add((t.CatId, t.CatName, t.Code, t.Name, eligForLine));
             }
             else
             {
@@ -129,7 +129,7 @@ WHERE pt.package_id = $id",
                     foreach (var g in comps.GroupBy(c => (c.CatId, c.CatName)))
                     {
                         decimal catAmt = g.Sum(c => compPays[c.TestId]);
-                        genericCats.Add((g.Key.CatId, g.Key.CatName, l.Code, l.Name + " [" + g.Key.CatName + "]", catAmt));
+                        categorySlices.Add((g.Key.CatId, g.Key.CatName, l.Code, l.Name + " [" + g.Key.CatName + "]", catAmt));
                     }
                 }
                 else
@@ -145,11 +145,11 @@ WHERE p.id = $id",
                         ("$id", l.RefId)).FirstOrDefault();
                     // A package whose category is missing or has a blank name is booked under
                     // category 1 as "General".
-                    genericCats.Add((pk.CatId > 0 ? pk.CatId : 1L, string.IsNullOrWhiteSpace(pk.CatName) ? "General" : pk.CatName,
+                    categorySlices.Add((pk.CatId > 0 ? pk.CatId : InternalCategoryId, string.IsNullOrWhiteSpace(pk.CatName) ? "General" : pk.CatName,
                         l.Code, l.Name, eligForLine));
                 }
             }
-            foreach (var cat in genericCats)
+            foreach (var cat in categorySlices)
             {
                 if (cat.EligibleAmount <= 0m) continue;
                 // Resolve the rate effective at the payment date.

@@ -12,7 +12,7 @@ using R = ReaderExtensions;
 // ---------------------------------------------------------------------------
 public sealed partial class Store
 {
-    // 4. SETTLEMENT ALLOCATION LINKING
+    // SETTLEMENT ALLOCATION LINKING
     public List<DoctorSettlementAllocation> ListSettlementAllocations(long settlementId)
     {
         Require("doctor_financial.view");
@@ -23,8 +23,8 @@ public sealed partial class Store
         return db.Query("SELECT a.*, t.transaction_no, t.payment_date, t.calculated_payable, t.test_name, COALESCE(c.name, '') AS category_name, o.order_no\nFROM doctor_settlement_allocations a\nLEFT JOIN doctor_financial_transactions t ON t.id = a.transaction_id\nLEFT JOIN categories c ON c.id = t.category_id\nLEFT JOIN orders o ON o.id = t.order_id\nWHERE a.settlement_id = $sid\nORDER BY a.id ASC",
             r => new DoctorSettlementAllocation {
                 Id = R.Long(r, "id"), SettlementId = R.Long(r, "settlement_id"),
-                TransactionId = R.Long(r, "transaction_id") == 0 ? (long?)null : R.Long(r, "transaction_id"),
-                AdjustmentId = R.Long(r, "adjustment_id") == 0 ? (long?)null : R.Long(r, "adjustment_id"),
+                TransactionId = R.Long(r, "transaction_id") == 0 ? null : R.Long(r, "transaction_id"),
+                AdjustmentId = R.Long(r, "adjustment_id") == 0 ? null : R.Long(r, "adjustment_id"),
                 AllocatedAmount = R.Money(r, "allocated_amount"),
                 TransactionNo = R.Str(r, "transaction_no"), PaymentDate = R.Date(r, "payment_date"),
                 CalculatedPayable = R.Money(r, "calculated_payable"), TestName = R.Str(r, "test_name"),
@@ -33,7 +33,7 @@ public sealed partial class Store
             ("$sid", settlementId));
     }
 
-    // 3. ADJUSTMENT WORKFLOW
+    // ADJUSTMENT WORKFLOW
     public DoctorAdjustment CreateDoctorAdjustment(long doctorId, decimal amount, string kind, string reason)
     {
         Require("doctor_financial.adjust");

@@ -326,7 +326,7 @@ ORDER BY name COLLATE NOCASE",
         session.Exec(@"INSERT INTO orders(order_no, order_date, patient_id, doctor, discount, doctor_id) VALUES($no, $date, $pid, $doc, $disc, $did)",
             ("$no", orderNo), ("$date", date), ("$pid", input.PatientId),
             ("$doc", input.Doctor.Trim()), ("$disc", input.Discount),
-            ("$did", input.DoctorId is > 0 ? input.DoctorId : (long?)null));
+            ("$did", input.DoctorId is > 0 ? input.DoctorId : null));
         var orderId = session.LastId();
         // Shared across all lines of this order in AddLine.
         var included = new HashSet<long>();
@@ -416,7 +416,7 @@ ORDER BY name COLLATE NOCASE",
         {
             session.Exec("UPDATE orders SET doctor = $doc, discount = $disc, doctor_id = $did WHERE id = $id",
                 ("$doc", doctor.Trim()), ("$disc", discount),
-                ("$did", doctorId is > 0 ? doctorId : (long?)null),
+                ("$did", doctorId is > 0 ? doctorId : null),
                 ("$id", orderId));
         }
         else

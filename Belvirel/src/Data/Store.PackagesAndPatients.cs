@@ -56,13 +56,13 @@ ORDER BY c.name, t.name",
         {
             // When no category is chosen (id 0 or less), the package falls back to category id 1.
             s.Exec("INSERT INTO packages(code, name, category_id, specimen, price, active) VALUES($c, $n, $cat, $spec, $p, $a)",
-                ("$c", p.Code), ("$n", p.Name), ("$cat", p.CategoryId > 0 ? p.CategoryId : 1L), ("$spec", p.Specimen.Trim()), ("$p", p.Price), ("$a", p.Active));
+                ("$c", p.Code), ("$n", p.Name), ("$cat", p.CategoryId > 0 ? p.CategoryId : InternalCategoryId), ("$spec", p.Specimen.Trim()), ("$p", p.Price), ("$a", p.Active));
             p.Id = s.LastId();
         }
         else
         {
             s.Exec("UPDATE packages SET code = $c, name = $n, category_id = $cat, specimen = $spec, price = $p, active = $a WHERE id = $id",
-                ("$c", p.Code), ("$n", p.Name), ("$cat", p.CategoryId > 0 ? p.CategoryId : 1L), ("$spec", p.Specimen.Trim()), ("$p", p.Price), ("$a", p.Active), ("$id", p.Id));
+                ("$c", p.Code), ("$n", p.Name), ("$cat", p.CategoryId > 0 ? p.CategoryId : InternalCategoryId), ("$spec", p.Specimen.Trim()), ("$p", p.Price), ("$a", p.Active), ("$id", p.Id));
             // On update, the links are dropped and rebuilt from TestIds, so the list passed in
             // replaces the old one completely.
             s.Exec("DELETE FROM package_tests WHERE package_id = $id", ("$id", p.Id));
@@ -144,7 +144,7 @@ ORDER BY CASE WHEN pt.sort_order > 0 THEN 0 ELSE 1 END,
          CASE WHEN t.sort_order > 0 THEN 0 ELSE 1 END,
          t.sort_order,
          pt.rowid, t.id",
-            r => { var tmp = MapTest(r); var pso = r.Int("pt_sort_order"); if (pso > 0) tmp.SortOrder = pso; return tmp; }, ("$id", packageId));
+            r => { var test = MapTest(r); var packageSort = r.Int("pt_sort_order"); if (packageSort > 0) test.SortOrder = packageSort; return test; }, ("$id", packageId));
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ WHERE id = $id",
                 oldParamIds.Add(tid);
         }
 
-        var savedOrders = new List<(long, int)>();
+        var savedLinks = new List<(long, int)>();
         for (int i = 0; i < def.Parameters.Count; i++)
         {
             var param = def.Parameters[i];
@@ -245,7 +245,7 @@ WHERE id = $id",
                     ("$so", so), ("$rtp", rt), ("$dflt", param.DefaultResult.Trim()),
                     ("$ro", param.ResultOptions.Trim()), ("$spec", def.Specimen.Trim()),
                     ("$id", param.Id));
-                savedOrders.Add((param.Id, so));
+                savedLinks.Add((param.Id, so));
             }
             else
             {
@@ -272,19 +272,19 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, $rt, $p, $a, $
                 // The new id is written back, so saving the same definition again updates these
                 // rows instead of inserting duplicates.
                 param.Id = tr.LastId();
-                savedOrders.Add((param.Id, so));
+                savedLinks.Add((param.Id, so));
             }
         }
 
-        // The links are rebuilt from savedOrders, so removed parameters lose their link before the
+        // The links are rebuilt from savedLinks, so removed parameters lose their link before the
         // cleanup below.
         tr.Exec("DELETE FROM package_tests WHERE package_id = $id", ("$id", pkgId));
-        foreach (var (tid, so) in savedOrders)
+        foreach (var (tid, so) in savedLinks)
             tr.Exec("INSERT INTO package_tests(package_id, test_id, sort_order) VALUES($p, $t, $so)",
                 ("$p", pkgId), ("$t", tid), ("$so", so));
 
         // Parameter tests removed from this package and linked to no other package are deleted, or deactivated if orders still use them.
-        var savedTestIds = savedOrders.Select(x => x.Item1).ToList();
+        var savedTestIds = savedLinks.Select(x => x.Item1).ToList();
         foreach (var oldId in oldParamIds.Where(id => !savedTestIds.Contains(id)))
         {
             if (tr.Scalar<long>("SELECT COALESCE(is_panel_param, 0) FROM tests WHERE id = $id", ("$id", oldId)) != 1)

@@ -155,7 +155,7 @@ public sealed partial class Store
         // For example, today 1 March gives near 31 March. A lot expiring today counts as near, not
         // expired. Only active lots with stock are counted, and lots without an expiry date are
         // never counted as expired or near.
-        var near = today.AddDays(30d);
+        var near = today.AddDays(InventoryNearExpiryDays);
         return s.Query(
             "SELECT i.*,\n" +
             "       COALESCE((SELECT SUM(l.qty_on_hand) FROM inventory_lots l\n" +
@@ -344,7 +344,7 @@ public sealed partial class Store
         }
         // Expiry is compared by day, so a lot expiring today can still be issued. An expired lot
         // can only leave through DiscardStock, which has no expiry check.
-        if (lot.Expiry is { } ex && ex.Date < DateTime.Today)
+        if (lot.Expiry is { } expiry && expiry.Date < DateTime.Today)
         {
             throw new LabException("This lot is expired. Discard it instead of issuing it.");
         }
@@ -507,7 +507,7 @@ public sealed partial class Store
                     ItemCode = l.ItemCode,
                     ItemName = l.ItemName,
                     LotNo = l.LotNo,
-                    Detail = $"Lot {(l.LotNo.Length == 0 ? "-" : l.LotNo)} expired {FormatsDay(l.ExpiryDate)} · qty {l.QtyOnHand:0.##}",
+                    Detail = $"Lot {(l.LotNo.Length == 0 ? "-" : l.LotNo)} expired {FormatDay(l.ExpiryDate)} · qty {l.QtyOnHand:0.##}",
                 });
             }
             else if (l.ExpiryStatus == "Near expiry")
@@ -520,7 +520,7 @@ public sealed partial class Store
                     ItemCode = l.ItemCode,
                     ItemName = l.ItemName,
                     LotNo = l.LotNo,
-                    Detail = $"Lot {(l.LotNo.Length == 0 ? "-" : l.LotNo)} expires {FormatsDay(l.ExpiryDate)} · qty {l.QtyOnHand:0.##}",
+                    Detail = $"Lot {(l.LotNo.Length == 0 ? "-" : l.LotNo)} expires {FormatDay(l.ExpiryDate)} · qty {l.QtyOnHand:0.##}",
                 });
             }
         }

@@ -386,7 +386,7 @@ FROM orders o";
     /// Invariant culture keeps English month abbreviations whatever the UI culture. A null date
     /// shows as "-".
     /// </summary>
-    private static string FormatsDay(DateTime? value) => value?.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture) ?? "-";
+    private static string FormatDay(DateTime? value) => value?.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture) ?? "-";
 
     private sealed record PasswordRow(byte[] Hash, byte[] Salt, int Memory, int Iterations, int Parallelism);
 }

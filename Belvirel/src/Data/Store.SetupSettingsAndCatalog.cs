@@ -59,7 +59,7 @@ public sealed partial class Store
     private static void ValidatePassword(string password)
     {
         // A staff password is exactly four digits.
-        if (password.Length != 4 || !password.All(char.IsDigit))
+        if (password.Length is < MinPasswordLength or > MaxPasswordLength || !password.All(char.IsDigit))
             throw new LabException("The password must be exactly 4 digits (0–9).");
     }
 
@@ -85,10 +85,10 @@ public sealed partial class Store
     {
         get
         {
-            string h = Get("admin_delete_pin_hash", "");
-            string s = Get("admin_delete_pin_salt", "");
+            string hash = Get("admin_delete_pin_hash", "");
+            string salt = Get("admin_delete_pin_salt", "");
             // Both the hash and the salt must be present for a PIN to count as configured.
-            return h.Length > 0 && s.Length > 0;
+            return hash.Length > 0 && salt.Length > 0;
         }
     }
 
@@ -397,7 +397,7 @@ public sealed partial class Store
     {
         Require("catalog.view");
         using var s = Db.Read();
-        var list = CatalogOrder.Sort(s.Query(
+        return CatalogOrder.Sort(s.Query(
                 "SELECT t.*, c.name AS category FROM tests t JOIN categories c ON c.id = t.category_id WHERE t.is_panel_param = 0\n" +
                 "  AND ($cat = 0 OR t.category_id = $cat) AND ($active = 0 OR t.active = 1)\n" +
                 "  AND (t.code LIKE $q ESCAPE '\\' OR t.name LIKE $q ESCAPE '\\' OR c.name LIKE $q ESCAPE '\\'\n" +
@@ -406,7 +406,6 @@ public sealed partial class Store
                 MapTest, ("$cat", categoryId), ("$active", activeOnly), ("$q", Like(search))),
             t => t.Category, t => t.Section, t => t.Code, t => t.Id, t => t.SortOrder)
             .OrderBy(t => t.SortOrder <= 0 ? 1 : 0).ThenBy(t => t.SortOrder).ToList();
-        return list;
     }
 
     public void SaveTest(LabTest t)
@@ -437,14 +436,14 @@ public sealed partial class Store
         t.ResultType = ResultTypes.Normalize(t.ResultType);
         var p = new[]
         {
-            ("$code", (object?)t.Code), ("$name", (object?)t.Name), ("$cat", (object?)t.CategoryId),
-            ("$section", (object?)t.Section.Trim()), ("$method", (object?)t.Method.Trim()), ("$unit", (object?)t.Unit.Trim()),
-            ("$low", (object?)t.RefLow), ("$high", (object?)t.RefHigh),
-            ("$lowF", (object?)t.RefLowFemale), ("$highF", (object?)t.RefHighFemale), ("$text", (object?)t.RefText.Trim()),
-            ("$price", (object?)t.Price), ("$active", (object?)t.Active), ("$sort", (object?)t.SortOrder),
-            ("$rtype", (object?)t.ResultType), ("$dflt", (object?)t.DefaultResult.Trim()),
-            ("$opts", (object?)t.ResultOptions.Trim()),
-            ("$specimen", (object?)t.Specimen.Trim())
+            ("$code", (object?)t.Code), ("$name", t.Name), ("$cat", t.CategoryId),
+            ("$section", t.Section.Trim()), ("$method", t.Method.Trim()), ("$unit", t.Unit.Trim()),
+            ("$low", t.RefLow), ("$high", t.RefHigh),
+            ("$lowF", t.RefLowFemale), ("$highF", t.RefHighFemale), ("$text", t.RefText.Trim()),
+            ("$price", t.Price), ("$active", t.Active), ("$sort", t.SortOrder),
+            ("$rtype", t.ResultType), ("$dflt", t.DefaultResult.Trim()),
+            ("$opts", t.ResultOptions.Trim()),
+            ("$specimen", t.Specimen.Trim())
         };
         if (t.Id == 0)
         {
@@ -477,20 +476,20 @@ public sealed partial class Store
         if (direction is not (-1 or 1)) return false;
         using var s = Db.Begin();
         // Same order as the catalogue list: positioned tests first, by their sort order.
-        var order = CatalogOrder.Sort(s.Query(
+        var sorted = CatalogOrder.Sort(s.Query(
                 "SELECT t.*, c.name AS category FROM tests t JOIN categories c ON c.id = t.category_id ORDER BY t.id",
                 MapTest).Where(t => peers?.Invoke(t) ?? true),
             t => t.Category, t => t.Section, t => t.Code, t => t.Id, t => t.SortOrder)
             .OrderBy(t => t.SortOrder <= 0 ? 1 : 0).ThenBy(t => t.SortOrder).ToList();
-        int i = order.FindIndex(t => t.Id == testId);
+        int i = sorted.FindIndex(t => t.Id == testId);
         int j = i + direction;
-        if (i < 0 || j < 0 || j >= order.Count) return false;
+        if (i < 0 || j < 0 || j >= sorted.Count) return false;
 
         // Legacy rows share sort_order 0; give every peer its position in the current order, with
         // the two swapped, so a swap is never a no-op on ties and the rest keep their places.
-        (order[i], order[j]) = (order[j], order[i]);
-        for (int k = 0; k < order.Count; k++)
-            s.Exec("UPDATE tests SET sort_order = $o WHERE id = $id", ("$o", (k + 1) * 10), ("$id", order[k].Id));
+        (sorted[i], sorted[j]) = (sorted[j], sorted[i]);
+        for (int k = 0; k < sorted.Count; k++)
+            s.Exec("UPDATE tests SET sort_order = $o WHERE id = $id", ("$o", (k + 1) * 10), ("$id", sorted[k].Id));
 
         WriteAudit(s, "catalog.edit", "test",
             testId.ToString(System.Globalization.CultureInfo.InvariantCulture), direction < 0 ? "moved up" : "moved down");
