@@ -145,7 +145,7 @@ internal sealed class LoginDialog : Form
             Dock = DockStyle.Top, Height = 22, Font = new Font("Segoe UI", 10F),
             ForeColor = SubtitleText, TextAlign = ContentAlignment.TopCenter, UseMnemonic = false
         };
-        var gap1 = new Panel { Dock = DockStyle.Top, Height = 10, BackColor = BodyBg };
+        var spacer = new Panel { Dock = DockStyle.Top, Height = 10, BackColor = BodyBg };
         var pinLabel = new Label
         {
             Text = "Enter Master Security PIN:", Dock = DockStyle.Top, Height = 24,
@@ -243,7 +243,7 @@ internal sealed class LoginDialog : Form
         content.Controls.Add(buttonRow);
         content.Controls.Add(fieldRow);
         content.Controls.Add(pinLabel);
-        content.Controls.Add(gap1);
+        content.Controls.Add(spacer);
         content.Controls.Add(subtitle);
         content.Controls.Add(header);
         content.Controls.Add(welcome);

@@ -165,8 +165,8 @@ internal sealed partial class MainForm : Form
     {
         // Permission is checked on every call, because shortcut keys reach here even when the
         // button is hidden.
-        var page = Pages.FirstOrDefault(p => p.Key == key).Permission;
-        if (page != null && !_workspace.Store.Can(page))
+        var permission = Pages.FirstOrDefault(p => p.Key == key).Permission;
+        if (permission != null && !_workspace.Store.Can(permission))
         {
             Ui.Warn(this, "You do not have permission to open that screen.");
             return;

@@ -105,8 +105,7 @@ internal sealed class OrderDialog : DialogBase
         _mrNo = Input(Ui.TextBox());
         _mrNo.MinimumSize = new Size(130, 0);
 
-        var ageCap = (int)Store.MaxPatientAge;
-        _age = Input(Ui.At(new NumericUpDown { Minimum = 0, Maximum = ageCap }, s: 75, f: Theme.Regular));
+        _age = Input(Ui.At(new NumericUpDown { Minimum = 0, Maximum = Store.MaxPatientAge }, width: 75, font: Theme.Regular));
         _ageUnit = Input(Ui.Combo(PatientDialog.AgeUnits, width: 100));
         _gender = Input(Ui.Combo(PatientDialog.Genders, width: 130));
         _phone = Input(Ui.TextBox());
@@ -239,11 +238,11 @@ internal sealed class OrderDialog : DialogBase
             }
             var iconColor = focused ? Theme.Current.Accent : Theme.Muted;
             var cy = searchBox.ClientSize.Height / 2f;
-            using var pen2 = new Pen(iconColor, 1.6f);
+            using var iconPen = new Pen(iconColor, 1.6f);
             // The magnifier sits in the 24-pixel left padding, with the circle spanning x 10 to 20
             // and the handle ending at 22.5.
-            g.DrawEllipse(pen2, 10f, cy - 6f, 10f, 10f);
-            g.DrawLine(pen2, 18.5f, cy + 2.5f, 22.5f, cy + 6.5f);
+            g.DrawEllipse(iconPen, 10f, cy - 6f, 10f, 10f);
+            g.DrawLine(iconPen, 18.5f, cy + 2.5f, 22.5f, cy + 6.5f);
         };
         _search.TextChanged += (_, _) => ShowCatalog();
         _search.KeyDown += (_, e) =>
@@ -334,8 +333,8 @@ internal sealed class OrderDialog : DialogBase
 
         // Billing.
         const decimal DiscountCap = 999_999.99m, PaidCap = 99_999_999.99m;
-        _discount = Input(Ui.At(new NumericUpDown { Maximum = DiscountCap, ThousandsSeparator = true }, s: 125, f: Theme.Regular));
-        _paid = Input(Ui.At(new NumericUpDown { Maximum = PaidCap, ThousandsSeparator = true }, f: Theme.Regular));
+        _discount = Input(Ui.At(new NumericUpDown { Maximum = DiscountCap, ThousandsSeparator = true }, width: 125, font: Theme.Regular));
+        _paid = Input(Ui.At(new NumericUpDown { Maximum = PaidCap, ThousandsSeparator = true }, font: Theme.Regular));
         _method = Input(Ui.Combo(PaymentDialog.Methods, width: 140));
 
         _subtotal = Total();
@@ -354,7 +353,7 @@ internal sealed class OrderDialog : DialogBase
 
         var split = Ui.Split(left, right, 520);
 
-        var deets = new Panel
+        var patientPanel = new Panel
         {
             Dock = DockStyle.Top,
             Height = 130,
@@ -364,9 +363,9 @@ internal sealed class OrderDialog : DialogBase
         topRow.Dock = DockStyle.Top;
         // Top-docked rows stack in reverse of the order they are added. The patient header ends up
         // first, then the details row, then the doctor row.
-        deets.Controls.Add(Row(Ui.Caption("Doctor"), docBox));
-        deets.Controls.Add(Row(Ui.Caption("Name"), _name, Ui.Caption("MR No."), _mrNo, Ui.Caption("Age"), _age, _ageUnit, Ui.Caption("Gender"), _gender, Ui.Caption("Phone"), _phone));
-        deets.Controls.Add(topRow);
+        patientPanel.Controls.Add(Row(Ui.Caption("Doctor"), docBox));
+        patientPanel.Controls.Add(Row(Ui.Caption("Name"), _name, Ui.Caption("MR No."), _mrNo, Ui.Caption("Age"), _age, _ageUnit, Ui.Caption("Gender"), _gender, Ui.Caption("Phone"), _phone));
+        patientPanel.Controls.Add(topRow);
 
         if (existing is not null)
         {
@@ -457,7 +456,7 @@ internal sealed class OrderDialog : DialogBase
 
         Controls.Add(Ui.Padding(split));
         Controls.Add(new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Theme.Border });
-        Controls.Add(deets);
+        Controls.Add(patientPanel);
         Controls.Add(footer);
         Controls.Add(Ui.Buttons(
             Ui.Button("Save", onClick: () => Save(printBill: false), accent: true),

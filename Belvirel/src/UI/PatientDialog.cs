@@ -54,16 +54,16 @@ internal sealed class PatientDialog : DialogBase
         _history.MaxLength = 1000;
         _history.Height = 88;
 
-        var age = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 3, 0, 3) };
+        var ageRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 3, 0, 3) };
         _age.Margin = new Padding(0, 0, 6, 0);
         _ageUnit.Margin = new Padding(0);
-        age.Controls.Add(_age);
-        age.Controls.Add(_ageUnit);
+        ageRow.Controls.Add(_age);
+        ageRow.Controls.Add(_ageUnit);
 
         var grid = new FormGrid(140);
         grid.Add("Full Name", _name, true, required: true);
         grid.Add("MR No.", _mrNo);
-        grid.AddRow("Age", age);
+        grid.AddRow("Age", ageRow);
         grid.Add("Gender", _gender);
         grid.Add("Phone", _phone);
         grid.Add("Email", _email, true);

@@ -45,8 +45,7 @@ internal sealed class PaymentDialog : DialogBase
                 var payment = Ui.Item<Payment>(row);
                 if (act == "refund")
                 {
-                    var d = _store.GetOrder(_orderId);
-                    using var dialog = new RefundDialog(_store, payment, d.Summary.OrderNo, _store.RefundableBalance(payment.Id));
+                    using var dialog = new RefundDialog(_store, payment, _store.GetOrder(_orderId).Summary.OrderNo, _store.RefundableBalance(payment.Id));
                     // Changed and the reload happen only when the refund dialog returns OK.
                     if (dialog.ShowDialog(this) == DialogResult.OK) { Changed = true; Reload(); }
                     return;

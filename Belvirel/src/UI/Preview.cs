@@ -249,12 +249,12 @@ internal sealed class PrintLayoutPreview: Control
 		if (_settings.Mode == ReportPaperMode.PrePrintedStationery)
 		{
 			// The pre-printed header/footer live outside the page margins, so the blocks show just above and below the text area.
-			using var pre = new SolidBrush(Color.FromArgb(220, 230, 240));
-			using var selected = new SolidBrush(Color.FromArgb(220, 230, 240));
+			using var headerZoneBrush = new SolidBrush(Color.FromArgb(220, 230, 240));
+			using var footerZoneBrush = new SolidBrush(Color.FromArgb(220, 230, 240));
 			// The one-pixel inset keeps the page border visible, and the 2 px minimum keeps a zone
 			// visible when its margin is near zero.
-			g.FillRectangle(pre, rect.Left + 1, rect.Top + 1, rect.Width - 2, Math.Max(2, top - 1));
-			g.FillRectangle(selected, rect.Left + 1, rect.Bottom - bottom, rect.Width - 2, Math.Max(2, bottom - 1));
+			g.FillRectangle(headerZoneBrush, rect.Left + 1, rect.Top + 1, rect.Width - 2, Math.Max(2, top - 1));
+			g.FillRectangle(footerZoneBrush, rect.Left + 1, rect.Bottom - bottom, rect.Width - 2, Math.Max(2, bottom - 1));
 			TextRenderer.DrawText(g, "Pre-printed header", Theme.Small, new Rectangle(rect.Left, rect.Top, rect.Width, (int)Math.Max(14, top)), Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 			TextRenderer.DrawText(g, "Pre-printed footer", Theme.Small, new Rectangle(rect.Left, (int)(rect.Bottom - bottom), rect.Width, (int)Math.Max(14, bottom)), Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 		}

@@ -97,11 +97,11 @@ internal sealed class RevenueChartControl : Control
         int rightW = cw - gapX - halfW;
         // The vertical gap reuses gapX, which must stay equal to the S(14) subtracted from botH,
         // or the bottom panels overrun the margin.
-        var topRect = new Rectangle(margin, margin + topH + gapX, halfW, botH);
+        var topTestsRect = new Rectangle(margin, margin + topH + gapX, halfW, botH);
         var pieRect = new Rectangle(margin + halfW + gapX, margin + topH + gapX, rightW, botH);
 
         DrawTrendChart(gfx, trendRect, S);
-        DrawTopTestsChart(gfx, topRect, S);
+        DrawTopTestsChart(gfx, topTestsRect, S);
         DrawCategoryPieChart(gfx, pieRect, S);
     }
 

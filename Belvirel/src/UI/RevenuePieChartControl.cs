@@ -51,7 +51,7 @@ internal sealed class RevenuePieChartControl : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         // Converts layout constants given at 96 DPI into device pixels for the current DPI.
-        int S(int @in) => (int)Math.Round(@in * e.Graphics.DpiX / 96f);
+        int S(int value) => (int)Math.Round(value * e.Graphics.DpiX / 96f);
         base.OnPaint(e);
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -114,8 +114,8 @@ internal sealed class RevenuePieChartControl : Control
         int innerTop = chartTop + S(12);
         // This is a height: the space left below the divider minus a bottom gap. Both zones use
         // it.
-        int innerBottom = panel.Bottom - innerTop - S(12);
-        if (innerBottom < S(60))
+        int innerHeight = panel.Bottom - innerTop - S(12);
+        if (innerHeight < S(60))
         {
             return;
         }
@@ -126,10 +126,10 @@ internal sealed class RevenuePieChartControl : Control
         int detailW = panel.Right - detailX - S(16);
 
         // Left: pie chart
-        DrawMainPieChart(g, new Rectangle(panel.Left + S(16), innerTop, pieZoneW - S(16), innerBottom), categories, totalRev, S);
+        DrawMainPieChart(g, new Rectangle(panel.Left + S(16), innerTop, pieZoneW - S(16), innerHeight), categories, totalRev, S);
 
         // Right: category detail list
-        DrawCategoryDetailList(g, new Rectangle(detailX, innerTop, detailW, innerBottom), categories, totalRev, S);
+        DrawCategoryDetailList(g, new Rectangle(detailX, innerTop, detailW, innerHeight), categories, totalRev, S);
     }
 
     private void DrawMainPieChart(Graphics g, Rectangle rect, List<CategoryRevenueItem> categories, decimal totalRev, Func<int, int> S)
@@ -347,14 +347,14 @@ internal sealed class RevenuePieChartControl : Control
 
                 int nameX = rect.Left + swatchSize + S(8);
                 int maxNameW = colName - swatchSize - S(10);
-                using var truncatedName = new StringFormat
+                using var nameFormat = new StringFormat
                 {
                     Trimming = StringTrimming.EllipsisCharacter,
                     FormatFlags = StringFormatFlags.NoWrap
                 };
                 g.DrawString(cat.Category, isHovered ? boldFont : itemTitleFont,
                     isHovered ? accentBrush : textBrush,
-                    new RectangleF(nameX, rowY + (itemH - S(16)) / 2f, maxNameW, S(16)), truncatedName);
+                    new RectangleF(nameX, rowY + (itemH - S(16)) / 2f, maxNameW, S(16)), nameFormat);
 
                 int testsX = rect.Left + colName + colTests;
                 g.DrawString(cat.TestCount.ToString(System.Globalization.CultureInfo.InvariantCulture), itemDescFont, textBrush, testsX, rowY + (itemH - S(16)) / 2f, farFormat);
@@ -411,7 +411,7 @@ internal sealed class RevenuePieChartControl : Control
 
             float dx = e.X - cx;
             float dy = e.Y - cy;
-            double dist = Math.Sqrt((double)(dx * dx + dy * dy));
+            double dist = Math.Sqrt(dx * dx + dy * dy);
 
             float innerRadius = radius * 0.5f;
             // The ring spans from the hole edge to 8 pixels beyond the rim. The 8 is not

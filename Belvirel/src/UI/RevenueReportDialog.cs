@@ -141,10 +141,8 @@ internal sealed class RevenueReportDialog : DialogBase
     private void Reload()
     {
         _range.Refresh();
-        var d1 = _range.Start;
-        var d2 = _range.EndExclusive;
 
-        _currentReport = _workspace.Store.GetRevenueReport(d1, d2, _range.Description);
+        _currentReport = _workspace.Store.GetRevenueReport(_range.Start, _range.EndExclusive, _range.Description);
         var s = _workspace.Store;
 
         // Update Cards

@@ -32,7 +32,7 @@ internal sealed class SettingsView : ViewBase
     private readonly ComboBox _bill = Ui.Combo(ReportTemplates.BillOptions.Select(o => o.Text), null, 420);
     private readonly ComboBox _paper = Ui.Combo(260, "Software letterhead", "Pre-printed stationery");
     private readonly NumericUpDown[] _margins = [.. Enumerable.Range(0, 4).Select(_ => Num(PrintLayoutSettings.MinMm, PrintLayoutSettings.MaxMm))];
-    private readonly PrintLayoutPreview _layout = new();
+    private readonly PrintLayoutPreview _layoutPreview = new();
 
     private readonly DataGridView _users = Ui.Grid(), _audit = Ui.Grid();
     private readonly DateRange _auditRange = new("This Month");
@@ -86,8 +86,8 @@ internal sealed class SettingsView : ViewBase
         var printing = Grid(("Report layout", _report), ("Bill layout", _bill),
             ("", AboutLicenceDialog.Lbl(ReportTemplates.ThermalSpecText, false, Theme.Muted)), ("Report paper", _paper),
             ("Top margin (mm)", _margins[0]), ("Bottom margin (mm)", _margins[1]),
-            ("Left margin (mm)", _margins[2]), ("Right margin (mm)", _margins[3]), ("Layout preview", _layout));
-        foreach (var box in _margins) box.ValueChanged += (_, _) => _layout.Show(PrintLayout());
+            ("Left margin (mm)", _margins[2]), ("Right margin (mm)", _margins[3]), ("Layout preview", _layoutPreview));
+        foreach (var box in _margins) box.ValueChanged += (_, _) => _layoutPreview.Show(PrintLayout());
         _paper.SelectedIndexChanged += (_, _) =>
         {
             var d = PrintLayoutSettings.DefaultsFor(PrintLayout().Mode);
@@ -352,7 +352,7 @@ internal sealed class SettingsView : ViewBase
     private void SetMargins(params int[] mm)
     {
         for (var i = 0; i < 4; i++) _margins[i].Value = Math.Clamp(mm[i], PrintLayoutSettings.MinMm, PrintLayoutSettings.MaxMm);
-        _layout.Show(PrintLayout());
+        _layoutPreview.Show(PrintLayout());
     }
 
     private void CurrencyPicked()

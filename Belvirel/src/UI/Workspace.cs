@@ -240,14 +240,14 @@ internal sealed class Workspace
             order.Summary.OrderNo,
             () => new BillDocument(LabInfo.Load(Store, null, selectedBill), order),
             false,
-            ReportTemplates.BillOptions.Select(o => o.Item2).ToList(),
-            Array.FindIndex(ReportTemplates.BillOptions, o => o.Item1 == selectedBill),
+            ReportTemplates.BillOptions.Select(o => o.Text).ToList(),
+            Array.FindIndex(ReportTemplates.BillOptions, o => o.Value == selectedBill),
             index =>
             {
                 // Out-of-range indexes are ignored and the current template is kept.
                 if (index >= 0 && index < ReportTemplates.BillOptions.Length)
                 {
-                    selectedBill = ReportTemplates.BillOptions[index].Item1;
+                    selectedBill = ReportTemplates.BillOptions[index].Value;
                 }
             });
         preview.ShowDialog(Owner);
@@ -284,13 +284,13 @@ internal sealed class Workspace
             summary.OrderNo,
             () => new LabReportDocument(LabInfo.Load(Store, selectedReport, null), order),
             true,
-            ReportTemplates.ReportOptions.Select(o => ReportTemplates.ShortName(o.Item1)).ToList(),
-            Array.FindIndex(ReportTemplates.ReportOptions, o => o.Item1 == selectedReport),
+            ReportTemplates.ReportOptions.Select(o => ReportTemplates.ShortName(o.Value)).ToList(),
+            Array.FindIndex(ReportTemplates.ReportOptions, o => o.Value == selectedReport),
             index =>
             {
                 if (index >= 0 && index < ReportTemplates.ReportOptions.Length)
                 {
-                    selectedReport = ReportTemplates.ReportOptions[index].Item1;
+                    selectedReport = ReportTemplates.ReportOptions[index].Value;
                 }
             });
         preview.ShowDialog(Owner);
@@ -374,13 +374,13 @@ internal sealed class Workspace
             order.Summary.OrderNo,
             () => new LabReportDocument(LabInfo.Load(Store, selected, null), order),
             true,
-            ReportTemplates.ReportOptions.Select(o => ReportTemplates.ShortName(o.Item1)).ToList(),
-            Array.FindIndex(ReportTemplates.ReportOptions, o => o.Item1 == selected),
+            ReportTemplates.ReportOptions.Select(o => ReportTemplates.ShortName(o.Value)).ToList(),
+            Array.FindIndex(ReportTemplates.ReportOptions, o => o.Value == selected),
             index =>
             {
                 if (index >= 0 && index < ReportTemplates.ReportOptions.Length)
                 {
-                    selected = ReportTemplates.ReportOptions[index].Item1;
+                    selected = ReportTemplates.ReportOptions[index].Value;
                 }
             });
         preview.ShowDialog(Owner);
@@ -399,13 +399,13 @@ internal sealed class Workspace
             order.Summary.OrderNo,
             () => new BillDocument(LabInfo.Load(Store, null, selected), order),
             false,
-            ReportTemplates.BillOptions.Select(o => o.Item2).ToList(),
-            Array.FindIndex(ReportTemplates.BillOptions, o => o.Item1 == selected),
+            ReportTemplates.BillOptions.Select(o => o.Text).ToList(),
+            Array.FindIndex(ReportTemplates.BillOptions, o => o.Value == selected),
             index =>
             {
                 if (index >= 0 && index < ReportTemplates.BillOptions.Length)
                 {
-                    selected = ReportTemplates.BillOptions[index].Item1;
+                    selected = ReportTemplates.BillOptions[index].Value;
                 }
             });
         preview.ShowDialog(Owner);
