@@ -57,6 +57,8 @@ internal sealed class RevenuePieChartControl : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
         g.Clear(BackColor);
+        // The slice list is rebuilt on every paint, so hit testing always uses the geometry last
+        // drawn, including the hover offset; a paint that draws no pie leaves none.
         _slices.Clear();
 
         // The empty message appears only when there are neither orders nor categories. Categories
@@ -134,9 +136,6 @@ internal sealed class RevenuePieChartControl : Control
 
     private void DrawMainPieChart(Graphics g, Rectangle rect, List<CategoryRevenueItem> categories, decimal totalRev, Func<int, int> S)
     {
-        // The slice list is rebuilt on every paint, so hit testing always uses the geometry last
-        // drawn, including the hover offset.
-        _slices.Clear();
         if (categories.Count == 0 || totalRev <= 0)
         {
             using var font = new Font(Font.FontFamily, 9f, FontStyle.Italic);
