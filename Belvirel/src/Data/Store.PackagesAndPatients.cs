@@ -112,23 +112,30 @@ ORDER BY c.name, t.name",
             : new List<long>();
         s.Exec("DELETE FROM packages WHERE id = $id", ("$id", id));
         foreach (var testId in testIds)
-        {
-            // Only panel-parameter tests are removed; ordinary catalogue tests are left alone even
-            // when this was their only package.
-            if (s.Scalar<long>("SELECT COALESCE(is_panel_param, 0) FROM tests WHERE id = $id", ("$id", testId)) != 1)
-                continue;
-            // This counts every remaining link as another package, which depends on this package's
-            // own links being gone once its row is deleted.
-            var inOtherPkg = s.Scalar<long>("SELECT COUNT(*) FROM package_tests WHERE test_id = $id", ("$id", testId)) > 0;
-            if (inOtherPkg) continue;
-            var used = s.Scalar<long>("SELECT COUNT(*) FROM order_tests WHERE test_id = $id", ("$id", testId)) > 0;
-            // A test that orders still reference is deactivated rather than deleted, so the order
-            // rows keep their test.
-            if (used) s.Exec("UPDATE tests SET active = 0 WHERE id = $id", ("$id", testId));
-            else s.Exec("DELETE FROM tests WHERE id = $id", ("$id", testId));
-        }
+            RemoveUnlinkedParameter(s, testId);
         WriteAudit(s, "catalog.edit", "package", id.ToString(CultureInfo.InvariantCulture), "deleted");
         s.Commit();
+    }
+
+    /// <summary>
+    /// Called once a test has lost its link to a package. A panel-parameter test that no other
+    /// package links is deleted, or deactivated if orders still use it.
+    /// </summary>
+    private static void RemoveUnlinkedParameter(Session s, long testId)
+    {
+        // Only panel-parameter tests are removed; ordinary catalogue tests are left alone even
+        // when this was their only package.
+        if (s.Scalar<long>("SELECT COALESCE(is_panel_param, 0) FROM tests WHERE id = $id", ("$id", testId)) != 1)
+            return;
+        // This counts every remaining link as another package, which depends on the caller's own
+        // link being gone already.
+        var inOtherPkg = s.Scalar<long>("SELECT COUNT(*) FROM package_tests WHERE test_id = $id", ("$id", testId)) > 0;
+        if (inOtherPkg) return;
+        var used = s.Scalar<long>("SELECT COUNT(*) FROM order_tests WHERE test_id = $id", ("$id", testId)) > 0;
+        // A test that orders still reference is deactivated rather than deleted, so the order
+        // rows keep their test.
+        if (used) s.Exec("UPDATE tests SET active = 0 WHERE id = $id", ("$id", testId));
+        else s.Exec("DELETE FROM tests WHERE id = $id", ("$id", testId));
     }
 
     public List<LabTest> GetPackageTests(long packageId)
@@ -286,15 +293,7 @@ VALUES($c, $n, $cat, $sec, $meth, $u, $low, $high, $lowF, $highF, $rt, $p, $a, $
         // Parameter tests removed from this package and linked to no other package are deleted, or deactivated if orders still use them.
         var savedTestIds = savedLinks.Select(x => x.Item1).ToList();
         foreach (var oldId in oldParamIds.Where(id => !savedTestIds.Contains(id)))
-        {
-            if (tr.Scalar<long>("SELECT COALESCE(is_panel_param, 0) FROM tests WHERE id = $id", ("$id", oldId)) != 1)
-                continue;
-            if (tr.Scalar<long>("SELECT COUNT(*) FROM package_tests WHERE test_id = $id", ("$id", oldId)) > 0)
-                continue;
-            var inOrder = tr.Scalar<long>("SELECT COUNT(*) FROM order_tests WHERE test_id = $id", ("$id", oldId)) > 0;
-            if (!inOrder) tr.Exec("DELETE FROM tests WHERE id = $id", ("$id", oldId));
-            else tr.Exec("UPDATE tests SET active = 0 WHERE id = $id", ("$id", oldId));
-        }
+            RemoveUnlinkedParameter(tr, oldId);
 
         WriteAudit(tr, "catalog.edit", "package", pkgId.ToString(CultureInfo.InvariantCulture), def.Code);
         tr.Commit();
