@@ -19,6 +19,8 @@ public sealed class BackupTests : Lab
     public void BackupIsWrittenVerifiedAndRestored()
     {
         var folder = BackupFolder();
+        // A table without rowid is fingerprinted by its columns; this one has a single column.
+        using (var s = Store.Db.Begin()) { s.Exec("CREATE TABLE tags(name TEXT PRIMARY KEY) WITHOUT ROWID; INSERT INTO tags VALUES ('b'), ('a')"); s.Commit(); }
         var run = AutoBackup.RunVerifiedBackup(Store, Protection);
         Assert.Equal((AutoBackupStatus.Succeeded, folder), (run.Status, Path.GetDirectoryName(run.DailyPath)));
         Assert.True(BackupRotation.IsIntact(run.DailyPath!));

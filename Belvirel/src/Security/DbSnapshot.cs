@@ -80,7 +80,7 @@ internal sealed record DbSnapshot(long UserVersion, string SchemaHash, int Schem
     }
 
     /// <summary>
-    /// One table's records, hashed in rowid order, or ordered by the first columns where the
+    /// One table's records, hashed in rowid order, or ordered by all their columns where the
     /// table has no rowid.
     /// </summary>
     private static TableSnapshot Table(SqliteConnection connection, string table)
@@ -101,8 +101,10 @@ internal sealed record DbSnapshot(long UserVersion, string SchemaHash, int Schem
         }
         catch (SqliteException)
         {
-            // A WITHOUT ROWID table has no rowid to order by.
-            command.CommandText = "SELECT * FROM " + quoted + " ORDER BY 1, 2";
+            // A WITHOUT ROWID table has no rowid to order by; every column in turn gives each row
+            // one place.
+            var columns = Rows(connection, "PRAGMA table_info(" + quoted + ")", r => r.GetInt32(0)).Count;
+            command.CommandText = "SELECT * FROM " + quoted + " ORDER BY " + string.Join(", ", Enumerable.Range(1, columns));
             reader = command.ExecuteReader();
         }
         // This disposes whichever reader succeeded, from the first query or from the fallback.
